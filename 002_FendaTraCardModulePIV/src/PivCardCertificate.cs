@@ -119,11 +119,11 @@ namespace FendaTra.CardModule.PIV
                             m_vbDataItem_X509 = cardData.Value;
                         }
                         
-                        // Import is called only when bytes are available. Without a 0x70 item, the
-                        // certificate object stays empty but is never null.
+                        // The certificate is made only when bytes are available. Without a 0x70 item,
+                        // the certificate object stays empty but is never null.
                         if (m_vbDataItem_X509 != null)
                         {
-                            m_X509Certificate.Import(m_vbDataItem_X509);
+                            m_X509Certificate = new X509Certificate2(m_vbDataItem_X509);
                         }
                         break;
                     case (int)PIV_TAG.CERTIFICATE_INFO:
