@@ -736,6 +736,8 @@ namespace FendaTra.CardModule.PIV
 					bufData[bufIdx++] = (byte) 0x82;
 					bufData[bufIdx++] = (byte) ((data.Length & 0xff00)>>8)  ;
 			}
+			else if (data.Length > 0x7f)
+					bufData[bufIdx++] = (byte) 0x81;
 			bufData[bufIdx++] = (byte) (data.Length & 0x00FF);
 
 			lastIdx = data.Length;
