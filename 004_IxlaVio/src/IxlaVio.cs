@@ -19,6 +19,8 @@ namespace IxlaVio
     {
         /// <summary>Success</summary>
         SUCCESS = 0,
+        /// <summary>No error (the same value as SUCCESS)</summary>
+        NO_ERROR = SUCCESS,
         /// <summary>General error occurred</summary>
         GENERAL_ERROR = 1000,
         /// <summary>Error in smartcard API occurred</summary>

@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Subsembly.SmartCard;
 using IxlaVio.Logic;
 using IxlaVio.Model;
+using IxlaVio.Util;
 
 namespace IxlaVio
 {

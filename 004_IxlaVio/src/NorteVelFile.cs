@@ -49,7 +49,7 @@ namespace IxlaVio
 
         public string GenerateSignatureBlock(string signature, string guid, string publicSigningKey)
         {
-            string strBlock = String.Format("[VERSION]{0}[/VERSION]\n", NorteVel.FILE_VERSION);
+            string strBlock = String.Format("[VERSION]{0}[/VERSION]\n", NorteVel.VERSION);
             strBlock += String.Format("[API]{0}[/API]\n", NorteVel.BELRETIX);
             strBlock += String.Format("[SIGNATURE]{0}[/SIGNATURE]\n", signature);
             strBlock += String.Format("[GUID]{0}[/GUID]\n", guid);

@@ -10,6 +10,11 @@ namespace IxlaVio
     /// </summary>
     public sealed class plsTrace : IDisposable
     {
+        /// <summary>suppressEnterExit value for scopes that log their entry and exit</summary>
+        public const bool TT = false;
+        /// <summary>suppressEnterExit value for very frequent scopes, which don't</summary>
+        public const bool TTE = true;
+
         string _memberName;
         string _sourceFilePath;
         int _sourceLineNumber;
