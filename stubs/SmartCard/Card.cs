@@ -31,12 +31,21 @@ namespace Subsembly.SmartCard
         private readonly object m_sync = new object();
         private Dictionary<string, string> m_state;
 
-        private bool m_pivSelected, m_cacSelected;
-        private string m_cacObject;
         private bool m_pinVerified, m_adminAuthenticated;
-        private byte[] m_adminChallenge;
-        private byte[] m_pending = new byte[0];
-        private byte[] m_chain = new byte[0];
+        private Channel m_channel;
+
+        /// <summary>
+        /// What each connection (card handle) has of its own, as on a logical channel: the
+        /// selection, the answer waiting for GET RESPONSE, a chained command and a challenge.
+        /// </summary>
+        internal class Channel
+        {
+            internal bool PivSelected, CacSelected;
+            internal string CacObject;
+            internal byte[] AdminChallenge;
+            internal byte[] Pending = new byte[0];
+            internal byte[] Chain = new byte[0];
+        }
 
         internal Card(string folder)
         {
@@ -50,32 +59,28 @@ namespace Subsembly.SmartCard
 
         internal byte[] ATR { get { return CardHex.ToByteArray("3B8880010000000000000000" ); } }
 
-        /// <summary>A warm reset: nothing selected, PIN and admin key no longer authenticated.</summary>
-        internal void Reset()
+        /// <summary>A warm reset: PIN and admin key no longer authenticated, nothing selected.</summary>
+        internal Channel Reset()
         {
             lock (m_sync)
-            {
-                m_pivSelected = m_cacSelected = m_pinVerified = m_adminAuthenticated = false;
-                m_cacObject = null;
-                m_adminChallenge = null;
-                m_pending = new byte[0];
-                m_chain = new byte[0];
-            }
+                m_pinVerified = m_adminAuthenticated = false;
+            return new Channel();
         }
 
-        internal CardResponseAPDU Transmit(CardCommandAPDU cmd)
+        internal CardResponseAPDU Transmit(CardCommandAPDU cmd, Channel channel)
         {
             lock (m_sync)
             {
+                m_channel = channel;
                 byte[] data = cmd.Data;
-                if ((cmd.CLA & 0x10) != 0 || m_chain.Length > 0)
+                if ((cmd.CLA & 0x10) != 0 || m_channel.Chain.Length > 0)
                 {
                     // command chaining: collect the blocks; the last one (CLA without 10) runs the command
-                    m_chain = m_chain.Concat(data).ToArray();
+                    m_channel.Chain = m_channel.Chain.Concat(data).ToArray();
                     if ((cmd.CLA & 0x10) != 0)
                         return new CardResponseAPDU(null, 0x9000);
-                    data = m_chain;
-                    m_chain = new byte[0];
+                    data = m_channel.Chain;
+                    m_channel.Chain = new byte[0];
                 }
                 try
                 {
@@ -94,10 +99,10 @@ namespace Subsembly.SmartCard
             {
                 case 0xA4: return Select(cmd.P1, data);
                 case 0xC0: return Answer(null, cmd.Le);
-                case 0x56: return m_cacObject == null ? Status(0x6986) : Answer(CacProperties(), cmd.Le);
+                case 0x56: return m_channel.CacObject == null ? Status(0x6986) : Answer(CacProperties(), cmd.Le);
                 case 0x52: return ReadBuffer(cmd.P1 << 8 | cmd.P2, data, cmd.Le);
             }
-            if (!m_pivSelected)
+            if (!m_channel.PivSelected)
                 return Status(0x6D00);
             switch (cmd.INS)
             {
@@ -120,12 +125,12 @@ namespace Subsembly.SmartCard
         private CardResponseAPDU Answer(byte[] data, int le)
         {
             if (data != null)
-                m_pending = data;
+                m_channel.Pending = data;
             int max = le <= 0 ? 256 : Math.Min(le, 256);
-            int n = Math.Min(max, m_pending.Length);
-            byte[] chunk = m_pending.Take(n).ToArray();
-            m_pending = m_pending.Skip(n).ToArray();
-            int more = m_pending.Length;
+            int n = Math.Min(max, m_channel.Pending.Length);
+            byte[] chunk = m_channel.Pending.Take(n).ToArray();
+            m_channel.Pending = m_channel.Pending.Skip(n).ToArray();
+            int more = m_channel.Pending.Length;
             return new CardResponseAPDU(chunk, more == 0 ? 0x9000 : 0x6100 | Math.Min(more, 256) & 0xFF);
         }
 
@@ -135,16 +140,16 @@ namespace Subsembly.SmartCard
         {
             if (p1 == 0x02)
             {
-                if (!m_cacSelected || !File.Exists(CacFile(aid)))
+                if (!m_channel.CacSelected || !File.Exists(CacFile(aid)))
                     return Status(0x6A82);
-                m_cacObject = CacFile(aid);
+                m_channel.CacObject = CacFile(aid);
                 return Status(0x9000);
             }
-            m_pivSelected = m_cacSelected = false;
-            m_cacObject = null;
+            m_channel.PivSelected = m_channel.CacSelected = false;
+            m_channel.CacObject = null;
             if (aid.Length >= PIV_AID.Length && CardHex.IsEqual(aid, 0, PIV_AID, 0, PIV_AID.Length))
             {
-                m_pivSelected = true;
+                m_channel.PivSelected = true;
                 // application property template with the application identifier
                 byte[] apt = new CardDataObject(0x61, new CardDataObject(0x4F, PIV_AID.Skip(5).ToArray()).Generate(CardDataObjectEncoding.BER)).Generate(CardDataObjectEncoding.BER);
                 return Answer(apt, 0);
@@ -153,13 +158,13 @@ namespace Subsembly.SmartCard
             {
                 byte[] id = aid.Skip(5).ToArray();
                 if (CardHex.IsEqual(id, CACV2_PIX) && Directory.Exists(Path.Combine(m_folder, "cac")))
-                    m_cacSelected = true;
+                    m_channel.CacSelected = true;
                 else if (File.Exists(CacFile(id)))
                 {
-                    m_cacSelected = true;
-                    m_cacObject = CacFile(id);
+                    m_channel.CacSelected = true;
+                    m_channel.CacObject = CacFile(id);
                 }
-                if (m_cacSelected)
+                if (m_channel.CacSelected)
                     return Status(0x9000);
             }
             return Status(0x6A82);
@@ -173,7 +178,7 @@ namespace Subsembly.SmartCard
         /// <summary>The selected CAC object's tag buffer (type 1) or value buffer (type 2), each led by its two-byte little-endian length.</summary>
         private byte[] CacBuffer(int type)
         {
-            byte[] record = File.ReadAllBytes(m_cacObject);
+            byte[] record = File.ReadAllBytes(m_channel.CacObject);
             MemoryStream tags = new MemoryStream(), values = new MemoryStream();
             int offset = 0, remaining = record.Length;
             while (offset < record.Length)
@@ -196,7 +201,7 @@ namespace Subsembly.SmartCard
 
         private CardResponseAPDU ReadBuffer(int offset, byte[] request, int le)
         {
-            if (m_cacObject == null)
+            if (m_channel.CacObject == null)
                 return Status(0x6986);
             if (request.Length != 2 || (request[0] != 1 && request[0] != 2))
                 return Status(0x6A80);
@@ -362,14 +367,14 @@ namespace Subsembly.SmartCard
             if (items.TryGetValue(0x81, out value) && value.Length == 0)
             {
                 m_adminAuthenticated = false;
-                m_adminChallenge = new byte[blockSize];
-                RandomNumberGenerator.Create().GetBytes(m_adminChallenge);
-                return Answer(Wrap(0x7C, new CardDataObject(0x81, m_adminChallenge)), 0);
+                m_channel.AdminChallenge = new byte[blockSize];
+                RandomNumberGenerator.Create().GetBytes(m_channel.AdminChallenge);
+                return Answer(Wrap(0x7C, new CardDataObject(0x81, m_channel.AdminChallenge)), 0);
             }
-            if (items.TryGetValue(0x82, out value) && m_adminChallenge != null)
+            if (items.TryGetValue(0x82, out value) && m_channel.AdminChallenge != null)
             {
-                byte[] expected = cipher.CreateEncryptor().TransformFinalBlock(m_adminChallenge, 0, blockSize);
-                m_adminChallenge = null;
+                byte[] expected = cipher.CreateEncryptor().TransformFinalBlock(m_channel.AdminChallenge, 0, blockSize);
+                m_channel.AdminChallenge = null;
                 m_adminAuthenticated = CardHex.IsEqual(value, expected);
                 return Status(m_adminAuthenticated ? 0x9000 : 0x6982);
             }

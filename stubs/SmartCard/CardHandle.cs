@@ -7,6 +7,7 @@ namespace Subsembly.SmartCard
     public class CardHandle
     {
         private Card m_card;
+        private Card.Channel m_channel = new Card.Channel();
 
         internal CardHandle(Card card, CardTerminalSlot slot)
         {
@@ -28,7 +29,7 @@ namespace Subsembly.SmartCard
 
         public CardResponseAPDU SendCommand(CardCommandAPDU command)
         {
-            return Connected.Transmit(command);
+            return Connected.Transmit(command, m_channel);
         }
 
         public byte[] GetATR()
@@ -39,7 +40,7 @@ namespace Subsembly.SmartCard
         /// <summary>A warm reset of the card: its security state ends.</summary>
         public void Reset()
         {
-            Connected.Reset();
+            m_channel = Connected.Reset();
         }
 
         public void Disconnect()

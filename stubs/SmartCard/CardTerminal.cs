@@ -96,7 +96,6 @@ namespace Subsembly.SmartCard
         private readonly object m_sync = new object();
         private readonly Dictionary<string, CardTerminalSlot> m_slots = new Dictionary<string, CardTerminalSlot>();
         private CardTerminalEventHandler m_found, m_inserted, m_removed, m_lost;
-        private Timer m_timer;
 
         public bool StartedUp { get; private set; }
 
@@ -110,18 +109,35 @@ namespace Subsembly.SmartCard
                 return m_slots.Values.ToArray();
         }
 
-        /// <summary>Raises found and inserted for what is there, then looks for changes every half second.</summary>
+        /// <summary>Raises found and inserted for what is there, then looks for changes every half second on a thread of its own.</summary>
         public void Startup(bool makeAllReadersAvailable)
         {
             lock (m_sync)
             {
+                if (StartedUp)
+                    return;
                 StartedUp = true;
-                Scan();
-                m_timer = new Timer(_ => { lock (m_sync) Scan(); }, null, 500, 500);
             }
+            Scan();
+            Thread watcher = new Thread(() => { while (true) { Thread.Sleep(500); Scan(); } });
+            watcher.IsBackground = true;
+            watcher.Start();
         }
 
+        /// <summary>
+        /// Compares the readers and cards with the folder, then raises the events in order
+        /// outside the lock, as the handlers may call back into the manager.
+        /// </summary>
         private void Scan()
+        {
+            List<Action> events = new List<Action>();
+            lock (m_sync)
+                Scan(events);
+            foreach (Action raise in events)
+                raise();
+        }
+
+        private void Scan(List<Action> events)
         {
             string root = Environment.GetEnvironmentVariable("SMARTCARD_READERS");
             string[] folders = string.IsNullOrEmpty(root) || !Directory.Exists(root) ? new string[0] : Directory.GetDirectories(root);
@@ -134,10 +150,10 @@ namespace Subsembly.SmartCard
                     if (slot.Card != null)
                     {
                         slot.Card = null;
-                        Raise(m_removed, slot);
+                        events.Add(Raise(m_removed, slot));
                     }
                     m_slots.Remove(slot.CardTerminalName);
-                    Raise(m_lost, slot);
+                    events.Add(Raise(m_lost, slot));
                 }
             }
             foreach (KeyValuePair<string, string> reader in present)
@@ -147,7 +163,7 @@ namespace Subsembly.SmartCard
                 {
                     slot = new CardTerminalSlot(reader.Key, reader.Value);
                     m_slots.Add(reader.Key, slot);
-                    Raise(m_found, slot);
+                    events.Add(Raise(m_found, slot));
                 }
                 string cardFolder = Path.Combine(reader.Value, "card");
                 bool inserted = Directory.Exists(cardFolder);
@@ -161,33 +177,37 @@ namespace Subsembly.SmartCard
                     {
                         continue; // still being copied in; look again next time
                     }
-                    Raise(m_inserted, slot);
+                    events.Add(Raise(m_inserted, slot));
                 }
                 else if (!inserted && slot.Card != null)
                 {
                     slot.Card = null;
-                    Raise(m_removed, slot);
+                    events.Add(Raise(m_removed, slot));
                 }
             }
         }
 
-        private void Raise(CardTerminalEventHandler handler, CardTerminalSlot slot)
+        private Action Raise(CardTerminalEventHandler handler, CardTerminalSlot slot)
         {
-            if (handler != null)
-                handler(this, new CardTerminalEventArgs(slot));
+            return () =>
+            {
+                if (handler != null)
+                    handler(this, new CardTerminalEventArgs(slot));
+            };
         }
 
         // A handler added after Startup is told at once of the readers (found) and cards
         // (inserted) already there.
         private void Add(ref CardTerminalEventHandler field, CardTerminalEventHandler value, bool cardsOnly)
         {
+            CardTerminalSlot[] present;
             lock (m_sync)
             {
                 field += value;
-                if (StartedUp)
-                    foreach (CardTerminalSlot slot in m_slots.Values.Where(s => !cardsOnly || s.Card != null))
-                        value(this, new CardTerminalEventArgs(slot));
+                present = StartedUp ? m_slots.Values.Where(s => !cardsOnly || s.Card != null).ToArray() : new CardTerminalSlot[0];
             }
+            foreach (CardTerminalSlot slot in present)
+                value(this, new CardTerminalEventArgs(slot));
         }
 
         public event CardTerminalEventHandler CardTerminalFoundEvent
