@@ -99,13 +99,14 @@ namespace SamsungInstaller
 		    
 		    File.WriteAllText(ipar + "\\ixverex_eula.txt", Resources.ixverex_eula);
 		    
-		    // Each icon is written out as PNG, whatever format the resource holds.
+		    // Each icon is written out as PNG, whatever format the resource holds. The file is
+		    // opened by managed code, so MONO_IOMAP maps the backslash path under Mono.
 		    Bitmap bSampleBitmap1 = new Bitmap(Resources.IconDisabled);
-			bSampleBitmap1.Save(ipar + "\\IconDisabled.png", ImageFormat.Png);
+			using (FileStream png = File.Create(ipar + "\\IconDisabled.png")) bSampleBitmap1.Save(png, ImageFormat.Png);
 			bSampleBitmap1 = new Bitmap(Resources.IconNormal);
-			bSampleBitmap1.Save(ipar + "\\IconNormal.png", ImageFormat.Png);
+			using (FileStream png = File.Create(ipar + "\\IconNormal.png")) bSampleBitmap1.Save(png, ImageFormat.Png);
 			bSampleBitmap1 = new Bitmap(Resources.IconPressed);
-			bSampleBitmap1.Save(ipar + "\\IconPressed.png", ImageFormat.Png);
+			using (FileStream png = File.Create(ipar + "\\IconPressed.png")) bSampleBitmap1.Save(png, ImageFormat.Png);
             
 			using (ZipFile zip = new ZipFile())
 		    {

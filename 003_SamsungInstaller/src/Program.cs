@@ -229,13 +229,13 @@ namespace SamsungInstaller
 				             	Console.WriteLine("error " + e.Message);
 				             }
 				   
-			                    File.Copy(Application.StartupPath+"\\"+printer_id+"\\ikvm\\ixverex.par",Application.StartupPath+"\\ixverex.par");
+			                    File.Copy(Application.StartupPath+"\\"+printer_id+"\\ikvm\\ixverex_signed.par",Application.StartupPath+"\\ixverex_signed.par");
 		
 					      //Upload File to printer now
 						Trace.Listeners.Add(new ConsoleTraceListener());
 						try
 						{
-						  var fileStream = new FileStream(Application.StartupPath+"\\"+printer_id+"\\ikvm\\ixverex.par", FileMode.Open, FileAccess.Read);
+						  var fileStream = new FileStream(Application.StartupPath+"\\"+printer_id+"\\ikvm\\ixverex_signed.par", FileMode.Open, FileAccess.Read);
 						  using (var client = new WebClient()) 
 						  {
 						    MultipartHelper upload = new MultipartHelper();
