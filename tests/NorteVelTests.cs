@@ -15,8 +15,13 @@ namespace Security.Tests
         const string InProgress = "Initializing the card. Please wait";
         const string NoCard = "There is no card inserted in the smart card reader";
 
+        static readonly string SampleDirectory = Path.Combine(PrinterFixture.Root, "stubs", "DirectoryServices", "directory.txt");
+        static readonly string AdFile = Path.GetTempFileName();
+
         static NorteVelTests()
         {
+            File.Copy(SampleDirectory, AdFile, true);
+            Environment.SetEnvironmentVariable("AD_DIRECTORY", AdFile);
             NorteVel.SetIgnoreCertificateFailures(true);
             Assert.True(NorteVel.InitializeSCard());
         }
@@ -62,6 +67,9 @@ namespace Security.Tests
             Assert.Equal("C=US,O=Sample Agency,CN=Jane Sample", (string)reader["card"]["pivAuthCert"]["subject"]);
             Assert.Equal("jane.sample@example.test", (string)reader["card"]["pivAuthCert"]["userPrincipalName"]);
             Assert.Equal("X509", (string)reader["card"]["signatureCert"]["format"]);
+            // N5: the directory user, found by principal name and by certificate mapping, listed once
+            Assert.Equal("", (string)reader["error"]);
+            Assert.Equal("EXAMPLE\\jane.sample", (string)reader["card"]["users"].Single()["sAMCompatibleName"]);
             Readers.Until(() => changes > 0 ? "" : null);
 
             // N7: the card removed
@@ -138,6 +146,30 @@ namespace Security.Tests
 
             NorteVel.RefreshReadersWithPiv(false);
             Assert.Equal("1122334455112341", (string)WaitForReader("host-refresh", r => r["card"]["guid"].Type == JTokenType.String)["card"]["guid"]);
+        }
+
+        [Fact]
+        public void N5_RefreshUserInfoFollowsTheDirectory()
+        {
+            InsertCard("host-users");
+            try
+            {
+                File.WriteAllText(AdFile, "john.other@example.test|EXAMPLE\\john.other|X509:<I>C=US<S>CN=John Other\n");
+                NorteVel.RefreshUserInfo("host-users");
+                Assert.Equal("No AD users were found with UPN from PIV Authentication certificate", (string)Reader("host-users")["error"]);
+
+                // one user by principal name, another only by the certificate mapping
+                File.WriteAllText(AdFile, "jane.sample@example.test|EXAMPLE\\jane.sample\n" +
+                    "jane.admin@example.test|EXAMPLE\\jane.admin|X509:<I>C=US,O=Sample PKI,CN=Sample PIV CA<S>C=US,O=Sample Agency,CN=Jane Sample\n");
+                NorteVel.RefreshUserInfo("");
+                JToken reader = Reader("host-users");
+                Assert.Equal("", (string)reader["error"]);
+                Assert.Equal(new[] { "EXAMPLE\\jane.sample", "EXAMPLE\\jane.admin" }, reader["card"]["users"].Select(u => (string)u["sAMCompatibleName"]));
+            }
+            finally
+            {
+                File.Copy(SampleDirectory, AdFile, true);
+            }
         }
 
         [Fact]
