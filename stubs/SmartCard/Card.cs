@@ -57,7 +57,7 @@ namespace Subsembly.SmartCard
 
         internal string Folder { get { return m_folder; } }
 
-        internal byte[] ATR { get { return CardHex.ToByteArray("3B8880010000000000000000" ); } }
+        internal byte[] ATR { get { return CardHex.ToByteArray("3B8880010000000000000000"); } }
 
         /// <summary>A warm reset: PIN and admin key no longer authenticated, nothing selected.</summary>
         internal Channel Reset()

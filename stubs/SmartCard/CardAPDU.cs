@@ -21,10 +21,10 @@ namespace Subsembly.SmartCard
         }
 
         public byte CLA { get; set; }
-        public byte INS { get; private set; }
-        public byte P1 { get; private set; }
-        public byte P2 { get; private set; }
-        public int Le { get; private set; }
+        internal byte INS { get; private set; }
+        internal byte P1 { get; private set; }
+        internal byte P2 { get; private set; }
+        internal int Le { get; private set; }
 
         internal byte[] Data { get { return m_data; } }
 
