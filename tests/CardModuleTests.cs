@@ -54,7 +54,9 @@ namespace Security.Tests
         {
             CacCardEdge cac = new CacCardEdge(Readers.InsertCard("cac-missing"));
             Assert.False(cac.SelectApplet(new byte[] { 0xA0, 0x00, 0x00, 0x00, 0x79, 0x02, 0x99 }));
-            Assert.Throws<ArgumentNullException>(() => cac.GetData(new byte[] { 0x02, 0x99 }));
+            // the CACv2 applet refuses the object select: no data of another file
+            Assert.Null(cac.GetData(new byte[] { 0x02, 0x99 }));
+            Assert.Equal("CAC ERROR: Internal error - error code = 0x00000001", new CacCardException(CacCardErrorCode.InternalError).ToString());
         }
 
         [Fact]

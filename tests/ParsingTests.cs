@@ -64,7 +64,7 @@ namespace Security.Tests
             Assert.Contains("DateOfBirth: 19800101, ", person.ToString());
 
             CacCardPersonnelInstance personnel = new CacCardPersonnelInstance(TestData.Read("cac/0201.bin"));
-            Assert.Contains("DoDContractorFunctionCode:LA1({0})(Employee)", personnel.ToString());
+            Assert.Contains("DoDContractorFunctionCode:LA1(Employee)", personnel.ToString());
             byte[] vendor = { 0x19, 0x03, (byte)'L', (byte)'A', (byte)'3' };
             Assert.Contains("(Vendor Representative)", new CacCardPersonnelInstance(vendor).ToString());
             byte[] unknown = { 0x19, 0x03, (byte)'X', (byte)'Y', (byte)'Z' };

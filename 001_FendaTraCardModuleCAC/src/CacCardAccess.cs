@@ -278,13 +278,16 @@ namespace FendaTra.CardModule.CAC
 			// SELECT applet by object AID
 			/***********************************************/
 			bool aid_selected;
+			bool cacV2_selected = false;
 
 			// First tries the AID built from the CAC RID plus the object ID. If the card refuses
-			// it, the CACv2 applet AID is tried. Null is returned only when both selects fail.
+			// it, the CACv2 applet AID is tried. Null is returned when both selects fail, or when
+			// the CACv2 applet refuses the object select.
 			aid_selected = this.SelectApplet(aid);
 
 			if (!aid_selected)
 			{
+				cacV2_selected = true;
 				/***********************************************/
 				// SELECT CACv2 applet
 				/***********************************************/
@@ -305,6 +308,10 @@ namespace FendaTra.CardModule.CAC
 
 			// select CAC OBJECT
 			bool isObjectSelected = this.SelectObject(objectID);
+			if (cacV2_selected && !isObjectSelected)
+			{
+				return null;
+			}
 
 			byte[] props = this.GetProperties();
 
@@ -552,7 +559,7 @@ namespace FendaTra.CardModule.CAC
             }
 
             // The code prints as 8 hex digits. Codes not named in the switch read "Unknown error".
-            return String.Format("CAC ERROR: {0} - error code = 0x{1:X8}", szErrorMessage, m_nErrorCode);
+            return String.Format("CAC ERROR: {0} - error code = 0x{1:X8}", szErrorMessage, (int)m_nErrorCode);
         }
     }
 

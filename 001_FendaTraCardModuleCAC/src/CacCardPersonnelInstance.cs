@@ -282,7 +282,7 @@ namespace FendaTra.CardModule.CAC
 			// label in the summary.
 			if (DoDContractorFunctionCode.Length > 0)
 			{
-				builder.Append(" DoDContractorFunctionCode:" + DoDContractorFunctionCode + "({0})");
+				builder.Append(" DoDContractorFunctionCode:" + DoDContractorFunctionCode);
 				// These checks compare the exact text returned by the property. Any text not
 				// matched by the chain is labelled "(Not Valid)".
 				if(DoDContractorFunctionCode == "LA0")
