@@ -156,15 +156,21 @@ namespace Security.Tests
             CardHandle handle = Readers.WaitForCard("piv-admin-3des").AcquireCard(CardTypes.Processor, out result);
             piv = new PivCardEdge(handle);
             piv.SelectCardApplication();
-            byte[] challenge = handle.SendCommand(new CardCommandAPDU(0, 0x87, 0x03, 0x9B, CardHex.ToByteArray("7C028100"), 0)).GetData().Skip(4).ToArray();
             TripleDES des = TripleDES.Create();
             des.Mode = CipherMode.ECB;
             des.Padding = PaddingMode.None;
             des.Key = AdminKey.Take(24).ToArray();
-            byte[] response = des.CreateEncryptor().TransformFinalBlock(challenge, 0, 8);
+            Func<byte[]> respond = () => des.CreateEncryptor().TransformFinalBlock(
+                handle.SendCommand(new CardCommandAPDU(0, 0x87, 0x03, 0x9B, CardHex.ToByteArray("7C028100"), 0)).GetData().Skip(4).ToArray(), 0, 8);
+            byte[] response = respond();
             Assert.True(piv.SendResponseToChallenge(0x03, 0x9B, response));
             Assert.False(piv.SendResponseToChallenge(0x03, 0x9B, response));   // the challenge is used up
             Assert.Equal("ERROR: card rejected response", piv.LastError);
+
+            // a 128-byte response reaches the card as a template it reads, so it is checked and uses up the challenge
+            response = respond();
+            Assert.False(piv.SendResponseToChallenge(0x03, 0x9B, new byte[128]));
+            Assert.False(piv.SendResponseToChallenge(0x03, 0x9B, response));
         }
 
         [Fact]
@@ -189,6 +195,11 @@ namespace Security.Tests
             printed[0] = 0x01; printed[1] = 0x81; printed[2] = 197;
             Assert.True(piv.PutData(PIV_OBJECTID.PRINTED_INFORMATION, printed));
             Assert.Equal(197, new PivCardPrintedInformation(piv.GetData(PIV_OBJECTID.PRINTED_INFORMATION)).Name.Length);
+            // header (5C 03 5F C1 09 53 81 F7) and value of 255 bytes together: one command
+            printed = new byte[247];
+            printed[0] = 0x01; printed[1] = 0x81; printed[2] = 244;
+            Assert.True(piv.PutData(PIV_OBJECTID.PRINTED_INFORMATION, printed));
+            Assert.Equal(244, new PivCardPrintedInformation(piv.GetData(PIV_OBJECTID.PRINTED_INFORMATION)).Name.Length);
         }
     }
 }

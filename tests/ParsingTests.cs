@@ -53,6 +53,9 @@ namespace Security.Tests
             PivCardCertificate built = new PivCardCertificate(plain.CertificateData, "X509");
             Assert.Equal(0x53, built.RawData[0]);
             Assert.Equal(plain.X509Certificate.Thumbprint, built.X509Certificate.Thumbprint);
+
+            // an empty certificate item
+            Assert.Null(new PivCardCertificate(CardHex.ToByteArray("530470007100")).CertificateData);
         }
 
         [Fact]
@@ -86,14 +89,16 @@ namespace Security.Tests
         public void Gzip_CompressThenDecompress()
         {
             string file = Path.GetTempFileName();
-            // Decompress allows at most twice the compressed size, so the data must not shrink much.
             byte[] data = new byte[600];
             new Random(1).NextBytes(data);
             File.WriteAllBytes(file, data);
             byte[] compressed = PivCardGzip.Compress(file);
-            File.Delete(file);
             Assert.Equal(0x1F, compressed[0]);
             Assert.Equal(data, PivCardGzip.Decompress(compressed));
+            // data that shrinks to less than half
+            File.WriteAllText(file, new string('A', 2000));
+            Assert.Equal(2000, PivCardGzip.Decompress(PivCardGzip.Compress(file)).Length);
+            File.Delete(file);
             Assert.Null(PivCardGzip.Decompress(new byte[] { 0x30, 0, 0, 0, 0, 0, 0, 0 }));
             Assert.Null(PivCardGzip.Decompress(new byte[] { 0x1F, 0x8B }));
         }

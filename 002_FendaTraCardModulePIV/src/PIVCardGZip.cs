@@ -112,7 +112,9 @@ namespace FendaTra.CardModule.PIV
                 //Reader for zip container
                 GZipStream srStream = new GZipStream(compData, CompressionMode.Decompress);
                 compData.Position = 0;
-                byte[] retData = new byte[compressedData.Length * GZIP_MAX_DECOMPRESSION_FACTOR];
+                // The last four bytes of a gzip member hold the original size (ISIZE), which can be
+                // more than the factor allows for data that compresses well.
+                byte[] retData = new byte[Math.Max(compressedData.Length * GZIP_MAX_DECOMPRESSION_FACTOR, BitConverter.ToInt32(compressedData, compressedData.Length - 4))];
                 int bytesRead = PivCardGzip.ReadAllBytesFromStream(srStream, retData);
                 Array.Resize(ref retData, bytesRead);
                 srStream.Close();

@@ -108,19 +108,19 @@ namespace FendaTra.CardModule.PIV
                             m_vbDataItem_X509 = cardData.Value;
 
                         // Check to see if its GZIP compressed.
-                        if (cardData.Value[0] == (byte)0x1F)
+                        if (cardData.Length > 0 && cardData.Value[0] == (byte)0x1F)
                         {
                             // 0x1F is the first byte of a GZIP header, while a DER certificate
                             // starts with 0x30, so one byte is enough to tell them apart.
                             m_vbDataItem_X509 = PivCardGzip.Decompress(cardData.Value);
                         }
-                        else
+                        else if (cardData.Length > 0)
                         {
                             m_vbDataItem_X509 = cardData.Value;
                         }
                         
                         // The certificate is made only when bytes are available. Without a 0x70 item,
-                        // the certificate object stays empty but is never null.
+                        // or with an empty one, the certificate object stays empty but is never null.
                         if (m_vbDataItem_X509 != null)
                         {
                             m_X509Certificate = new X509Certificate2(m_vbDataItem_X509);
@@ -222,7 +222,7 @@ namespace FendaTra.CardModule.PIV
             StringBuilder s = new StringBuilder(1000);
             s.Append("X509 Cert  ");
 
-            if (m_X509Certificate != null)
+            if (m_X509Certificate != null && m_vbDataItem_X509 != null)
             {
                 s.Append("X509 Certificate (excerpt):\n");
                 s.Append("Subject:           " + m_X509Certificate.Subject + "\n");

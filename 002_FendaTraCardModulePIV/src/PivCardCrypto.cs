@@ -75,7 +75,7 @@ namespace FendaTra.CardModule.PIV
             }
             else
             {//[2]: if not complete: Pad it! pad+ xor K2 | 0x80 + (size 16 - (generated message))
-                byte[] paddedMac = iso7816Padding(generatedMac, blocklenAes, false);
+                byte[] paddedMac = iso7816Padding(generatedMac, blocklenAes, generatedMac.Length == 0);
                 configStart = paddedMac.Length - blocklenAes;
                 for (int index = 0; index < blocklenAes; index++)
                 {

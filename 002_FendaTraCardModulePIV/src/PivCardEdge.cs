@@ -651,7 +651,8 @@ namespace FendaTra.CardModule.PIV
 
 		/// <summary>
 		/// Sends a host response as 7C (2+L) 82 L followed by the response, e.g. 7C 0A 82 08 for 8
-		/// bytes. Lengths other than 8 or 128 throw ArgumentException instead of returning false.
+		/// bytes, and 7C 81 83 82 81 80 for 128 bytes. Lengths other than 8 or 128 throw
+		/// ArgumentException instead of returning false.
 		/// </summary>
 		public bool SendResponseToChallenge (byte algorithmReference, byte keyReference, byte[] response)
 		{
@@ -666,6 +667,8 @@ namespace FendaTra.CardModule.PIV
 			}
 			dataHeader[1] = (byte) (2 + response.Length) ;
 			dataHeader[3] = (byte) response.Length;
+			if (response.Length == 128)
+				dataHeader = new byte[] { 0x7C, 0x81, 0x83, 0x82, 0x81, 0x80 };
 			
 			aCmd= new CardCommandAPDU(0, 0x87, algorithmReference, keyReference, dataHeader) ;
 			aCmd.AppendData(response) ;
@@ -752,7 +755,7 @@ namespace FendaTra.CardModule.PIV
 					// Example with a 3-byte id and 1000 bytes of data. The header 5C 03 id 53 82
 					// 03 E8 is 9 bytes, so the first piece carries 246 data bytes. The rest, 754
 					// bytes, goes as 255 and 255 bytes with CLA 0x10, then 244 bytes with CLA 0.
-					if (lastIdx + bufIdx < 0xFF)
+					if (lastIdx + bufIdx <= 0xFF)
 					{
 						offset = lastIdx ;
 						cla = 0x00 ;
