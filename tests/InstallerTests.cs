@@ -102,6 +102,18 @@ namespace Security.Tests
             // cleaned up
             Assert.False(File.Exists(Path.Combine(Bin, "ikvm.exe")));
             Assert.False(Directory.Exists(Path.Combine(Bin, "T1")));
+
+            // a step that fails: a file stands where the printer's folder goes
+            string taken = Path.Combine(Bin, "T4");
+            File.WriteAllText(taken, "");
+            try
+            {
+                Assert.Equal(1, Run("-printerid T4 " + Required, out output));
+            }
+            finally
+            {
+                File.Delete(taken);
+            }
         }
 
         [Fact]

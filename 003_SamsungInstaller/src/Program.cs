@@ -27,7 +27,8 @@ namespace SamsungInstaller
         /// <summary>
         /// Order of work: extract the signing tools, resolve the printer host, reset the printer
         /// folder, build, sign, copy, upload, then delete the tools. FileNotFoundException is only
-        /// printed. Other escaping exceptions also go to the Application event log.
+        /// printed. Other escaping exceptions also go to the Application event log. Either ends
+        /// the process with exit code 1.
         /// </summary>
         static  void Main(string[] args)
         {
@@ -173,7 +174,7 @@ namespace SamsungInstaller
 						{
 						  // Only Rixverex_signed.par is uploaded. Iixverex_signed.par is only
 						  // copied out.
-						  var fileStream = new FileStream(Application.StartupPath+"\\"+printer_id+"\\ikvm\\Rixverex_signed.par", FileMode.Open, FileAccess.Read);
+						  using (var fileStream = new FileStream(Application.StartupPath+"\\"+printer_id+"\\ikvm\\Rixverex_signed.par", FileMode.Open, FileAccess.Read))
 						  using (var client = new WebClient()) 
 						  {	
 						    MultipartHelper upload = new MultipartHelper();
@@ -184,7 +185,6 @@ namespace SamsungInstaller
 						    // credentials go to the helper.
 						    upload.Upload(client,"http://"+printer_ip+"/era/applications?appid=com.ixverex_com.ixverex.controlpanel","POST",username,password);
 						  } 
-						  fileStream.Close();
 						}
 						catch(Exception e)
 						{
@@ -235,7 +235,7 @@ namespace SamsungInstaller
 						Trace.Listeners.Add(new ConsoleTraceListener());
 						try
 						{
-						  var fileStream = new FileStream(Application.StartupPath+"\\"+printer_id+"\\ikvm\\ixverex_signed.par", FileMode.Open, FileAccess.Read);
+						  using (var fileStream = new FileStream(Application.StartupPath+"\\"+printer_id+"\\ikvm\\ixverex_signed.par", FileMode.Open, FileAccess.Read))
 						  using (var client = new WebClient()) 
 						  {
 						    MultipartHelper upload = new MultipartHelper();
@@ -245,7 +245,6 @@ namespace SamsungInstaller
 						    // This upload path differs from the version 1 path.
 						    upload.Upload(client,"http://"+printer_ip+"/era/applications/appid=002","POST",username,password);
 						  } 
-						  fileStream.Close();
 						}
 						catch(Exception e)
 						{
@@ -280,6 +279,7 @@ namespace SamsungInstaller
              catch (System.IO.FileNotFoundException e)
              {
                 Console.WriteLine(e);
+                Environment.Exit(1);
 		     }
 		     catch (Exception e) 
              {
@@ -297,6 +297,7 @@ namespace SamsungInstaller
 		     	elog.Source = sSource;
 		     	var message = string.Format("Error installing Samsung Printer \n\nException: {0} \n\nStack: {1}", e.Message, e.StackTrace);
 		     	elog.WriteEntry(message, EventLogEntryType.Error);
+		     	Environment.Exit(1);
 		     }
          }
          else
