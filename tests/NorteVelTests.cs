@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using IxlaVio;
+using IxlaVio.Logic;
+using IxlaVio.Model;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -82,6 +85,13 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void N1_EventQueueDisposedBeforeItStarts()
+        {
+            WinSCardEventQueue queue = (WinSCardEventQueue)Activator.CreateInstance(typeof(WinSCardEventQueue), true);
+            Assert.True(Task.Run(() => queue.Dispose()).Wait(10000));
+        }
+
+        [Fact]
         public void N3_N4_SignThenVerify()
         {
             InsertCard("host-sign");
@@ -96,6 +106,17 @@ namespace Security.Tests
             NorteVel.VerifyDetached(signature, content);
 #pragma warning restore CS0618
             Assert.Equal(0, NorteVel.GetLastErrorCode());
+
+            // the certificate in the signature file must be trusted (the sample CA is not)
+            NorteVel.SetIgnoreCertificateFailures(false);
+            try
+            {
+                Assert.Equal((int)PLS_ERROR.SIGNATURE_VERIFICATION, NorteVel.VerifySignature(signature, content));
+            }
+            finally
+            {
+                NorteVel.SetIgnoreCertificateFailures(true);
+            }
 
             // content changed after signing
             File.AppendAllText(content, "!");
@@ -165,6 +186,17 @@ namespace Security.Tests
                 JToken reader = Reader("host-users");
                 Assert.Equal("", (string)reader["error"]);
                 Assert.Equal(new[] { "EXAMPLE\\jane.sample", "EXAMPLE\\jane.admin" }, reader["card"]["users"].Select(u => (string)u["sAMCompatibleName"]));
+
+                // an account without a principal name, mapped to the certificate, is passed over
+                File.WriteAllText(AdFile, "jane.sample@example.test|EXAMPLE\\jane.sample\n" +
+                    "|EXAMPLE\\nameless|X509:<I>C=US,O=Sample PKI,CN=Sample PIV CA<S>C=US,O=Sample Agency,CN=Jane Sample\n");
+                NorteVel.RefreshUserInfo("host-users");
+                reader = Reader("host-users");
+                Assert.Equal("", (string)reader["error"]);
+                Assert.Equal("EXAMPLE\\jane.sample", (string)reader["card"]["users"].Single()["sAMCompatibleName"]);
+
+                // a certificate with nothing to map matches no account
+                Assert.Empty(ADCertificateLookup.RetrieveValidUsersForCertInfo(new CertInfo()));
             }
             finally
             {

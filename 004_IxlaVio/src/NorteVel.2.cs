@@ -109,7 +109,8 @@ namespace IxlaVio
 
                 if (cardBridge.VerifyPIN(pin) == false)
                 {
-                    plsError.Set(PLS_ERROR.SIGNATURE_GENERATION, "invalid PIN");
+                    // keeps the code VerifyPIN set (WRONG_PIN, WRONG_PARAMETER, ...)
+                    plsError.Set(plsError.GetCode(), "invalid PIN");
                     throw new Exception(plsError.GetMessage());
                 }
                 plsDebug.WriteLine("OK-PIN verified");
@@ -136,13 +137,17 @@ namespace IxlaVio
                     if (plsError.GetMessage().Length == 0)
                     {
                         plsError.Set(PLS_ERROR.SIGNATURE_GENERATION, "SignWithCard() - can't sign file.");
-                        throw new Exception(plsError.GetMessage());
                     }
+                    throw new Exception(plsError.GetMessage());
                 }
                 plsDebug.WriteLine("OK-created signature file. " + outputFilePath);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (plsError.GetCode() == PLS_ERROR.SUCCESS)
+                {
+                    plsError.Set(PLS_ERROR.GENERAL_ERROR, ex.Message);
+                }
                 cardGUID = "";
             }
             finally

@@ -2,6 +2,7 @@ namespace IxlaVio
 {
   using Subsembly.SmartCard;
   using System;
+  using System.Globalization;
   using System.IO;
   using System.Security.Cryptography;
   using System.Security.Cryptography.X509Certificates;
@@ -201,7 +202,7 @@ namespace IxlaVio
 
       // Select the card applet
 
-      if (!plsGlobal.pivCardEdge.SelectApplet(PIVC.AID))
+      if (plsGlobal.pivCardEdge == null || !plsGlobal.pivCardEdge.SelectApplet(PIVC.AID))
       {
         plsError.Set(PLS_ERROR.WRONG_CARD,
           "can't select NIST PIV Endpoint applet - check PIV card AID");
@@ -335,7 +336,7 @@ namespace IxlaVio
       }
 
       int num = 0;
-      if (!Int32.TryParse(pin, out num))
+      if (!Int32.TryParse(pin, NumberStyles.None, CultureInfo.InvariantCulture, out num))
       {
         plsError.Set(PLS_ERROR.WRONG_PARAMETER,
           "PIN must be a number. Only numeric digits accepted");
@@ -435,6 +436,8 @@ namespace IxlaVio
       catch (System.Exception ex)
       {
         plsDebug.WriteLine("Card access error" + ex.ToString());
+        plsError.Set(PLS_ERROR.SIGNATURE_GENERATION, "Card access error: " + ex.Message);
+        return "";
       }
       finally
       {

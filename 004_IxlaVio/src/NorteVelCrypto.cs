@@ -51,6 +51,7 @@ namespace IxlaVio
           }
         }  // while certs
       }
+      certStore.Close();
 
       if (RSA == null)
       {
@@ -175,6 +176,18 @@ namespace IxlaVio
       try
       {
         X509Certificate2 xdigCertificate = new X509Certificate2(certificate);
+        // The certificate comes with the signature, so it must chain to a trusted authority
+        // within its validity period, unless certificate failures are ignored.
+        if (!NorteVel.IGNORE_CERTIFICATE_FAILURES)
+        {
+          X509Chain chain = new X509Chain();
+          chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+          if (!chain.Build(xdigCertificate))
+          {
+            plsError.Set(PLS_ERROR.CERT_VERIFICATION_FAILED, "signing certificate is not valid");
+            return false;
+          }
+        }
         RSACryptoServiceProvider cspPublicKey = (RSACryptoServiceProvider)
           xdigCertificate.PublicKey.Key;
         byte[] hash = HashFromFile(fileName);

@@ -71,11 +71,13 @@ namespace IxlaVio
         {
             try
             {
-                FileStream fs = new FileStream(fileName, FileMode.Create);
-                BinaryWriter w = new BinaryWriter(fs);
-                w.Write(signatureBlock);
-                w.Close();
-                fs.Close();
+                using (FileStream fs = new FileStream(fileName, FileMode.Create))
+                using (BinaryWriter w = new BinaryWriter(fs))
+                {
+                    w.Write(signatureBlock);
+                    w.Close();
+                    fs.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -94,11 +96,13 @@ namespace IxlaVio
 
             try
             {
-                FileStream fs = new FileStream(signatureFile, FileMode.Open);
-                BinaryReader r = new BinaryReader(fs);
-                strSignatureBlock = r.ReadString();
-                r.Close();
-                fs.Close();
+                using (FileStream fs = new FileStream(signatureFile, FileMode.Open))
+                using (BinaryReader r = new BinaryReader(fs))
+                {
+                    strSignatureBlock = r.ReadString();
+                    r.Close();
+                    fs.Close();
+                }
             }
             catch(Exception ex)
             {

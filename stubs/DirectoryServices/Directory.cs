@@ -3,7 +3,8 @@
 // members. The directory's users come from the text file that AD_DIRECTORY names, one user a
 // line, fields separated by '|':
 //   userPrincipalName|DOMAIN\sAMAccountName|altSecurityIdentities|altSecurityIdentities...
-// Lines starting with '#' and blank lines are skipped. Every user has objectClass "user".
+// Lines starting with '#' and blank lines are skipped. Every user has objectClass "user"; an
+// empty first field is an account without a userPrincipalName.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -107,7 +108,7 @@ namespace System.DirectoryServices
                 string[] fields = line.Split('|').Select(f => f.Trim()).ToArray();
                 Dictionary<string, List<string>> user = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
                 user["objectClass"] = new List<string> { "user" };
-                user["userPrincipalName"] = new List<string> { fields[0] };
+                user["userPrincipalName"] = fields[0].Length > 0 ? new List<string> { fields[0] } : new List<string>();
                 user["sAMAccountName"] = new List<string> { fields.Length > 1 ? fields[1].Substring(fields[1].IndexOf('\\') + 1) : "" };
                 user["altSecurityIdentities"] = fields.Skip(2).ToList();
 
@@ -177,10 +178,11 @@ namespace System.DirectoryServices
     {
         internal SearchResult(Dictionary<string, List<string>> user)
         {
-            Properties = user.ToDictionary(p => p.Key, p => p.Value.Cast<object>().ToArray(), StringComparer.OrdinalIgnoreCase);
+            Properties = user.ToDictionary(p => p.Key, p => p.Value.Cast<object>().ToList(), StringComparer.OrdinalIgnoreCase);
         }
 
-        public Dictionary<string, object[]> Properties { get; private set; }
+        /// <summary>Each attribute's values; an attribute the user lacks has none.</summary>
+        public Dictionary<string, List<object>> Properties { get; private set; }
     }
 
     public class SearchResultCollection : IEnumerable, IDisposable

@@ -103,7 +103,12 @@ namespace IxlaVio.Logic
 
                 // With one clause the filter is
                 // "(&(objectClass=user)(altSecurityIdentities=...))". With two or more, the
-                // clauses are wrapped in "(|...)". With none it is just "(&(objectClass=user))".
+                // clauses are wrapped in "(|...)". With none there is nothing to map, so the
+                // directory is not searched.
+                if (clauses.Count == 0)
+                {
+                    return users;
+                }
                 string filterStr = "(&(objectClass=user)";
                 if (clauses.Count > 1)
                 {
@@ -139,7 +144,7 @@ namespace IxlaVio.Logic
                             {
                                 foreach (SearchResult sr in src)
                                 {
-                                    string upn = sr.Properties["userPrincipalName"][0].ToString();
+                                    string upn = sr.Properties["userPrincipalName"].Count > 0 ? sr.Properties["userPrincipalName"][0].ToString() : null;
 
                                     if (!string.IsNullOrEmpty(upn))
                                     {

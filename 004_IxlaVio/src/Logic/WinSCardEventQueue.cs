@@ -63,6 +63,11 @@ namespace IxlaVio.Logic
                 {
                     Cleanup();
 
+                    if (_whStartProcessing != null)
+                    {
+                        _whStartProcessing.Dispose();
+                        _whStartProcessing = null;
+                    }
                     if (_whTerminate != null)
                     {
                         _whTerminate.Dispose();
@@ -138,13 +143,15 @@ namespace IxlaVio.Logic
                     tl.Trace("Terminating event queue thread...");
 
                     _whTerminate.Set();
-
-                    tl.Trace("Waiting for event queue thread to finish...");
-
-                    _eventThread.Join();
-
-                    tl.Debug("Event queue thread terminated");
                 }
+
+                // The thread may be waiting for the lock to drain the queue, so it is joined
+                // outside the lock.
+                tl.Trace("Waiting for event queue thread to finish...");
+
+                _eventThread.Join();
+
+                tl.Debug("Event queue thread terminated");
             }
         }
 
@@ -153,7 +160,11 @@ namespace IxlaVio.Logic
             using (var tl = new plsTrace())
             {
                 tl.Trace("Waiting for initialization before starting to process events...");
-                _whStartProcessing.WaitOne();
+                // Termination before StartProcessing ends the thread without processing.
+                if (WaitHandle.WaitAny(new WaitHandle[] { _whTerminate, _whStartProcessing }) == 0)
+                {
+                    return;
+                }
 
                 tl.Debug("Starting to process events");
 
