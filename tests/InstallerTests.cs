@@ -36,7 +36,7 @@ namespace Security.Tests
 
     public class InstallerTests : IClassFixture<PrinterFixture>
     {
-        static readonly string Bin = Path.Combine(PrinterFixture.Root, "003_SamsungInstaller", "bin", "Debug", "net48");
+        static readonly string Bin = Path.Combine(PrinterFixture.Root, "SamsungInstaller", "bin", "Debug", "net48");
         readonly PrinterFixture _printer;
 
         public InstallerTests(PrinterFixture printer)
