@@ -30,7 +30,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void C1_GetData_ReadsCacObjects()
+        public void Cac_GetData_ReadsCacObjects()
         {
             CacCardEdge cac = new CacCardEdge(Readers.InsertCard("cac-read"));
             byte[] person = cac.GetData(CAC_OBJECTID.PERSON_INSTANCE);
@@ -40,7 +40,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void C2_PersonAndPersonnelInstances()
+        public void Cac_PersonAndPersonnelInstances()
         {
             CacCardEdge cac = new CacCardEdge(Readers.InsertCard("cac-parse"));
             CacCardPersonInstance person = new CacCardPersonInstance(cac.GetData(CAC_OBJECTID.PERSON_INSTANCE));
@@ -60,7 +60,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void P1_SelectAndReadDataObjects()
+        public void Piv_SelectAndReadDataObjects()
         {
             PivCardEdge piv = new PivCardEdge(Readers.InsertCard("piv-read"));
             Assert.Equal(0x61, piv.SelectCardApplication()[0]);
@@ -75,7 +75,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void P2_VerifyAndChangePin()
+        public void Piv_VerifyAndChangePin()
         {
             PivCardEdge piv = Piv("piv-pin");
             int tries = -1;
@@ -104,7 +104,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void P3_SignWithTheCardsKey()
+        public void Piv_SignWithTheCardsKey()
         {
             PivCardEdge piv = Piv("piv-sign");
             PivCardCryptoPkcs1 signer = new PivCardCryptoPkcs1(piv.cardHandle, 0x9C);
@@ -127,7 +127,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void P4_InternalAuthenticate()
+        public void Piv_InternalAuthenticate()
         {
             PivCardEdge piv = Piv("piv-internal");
             PivCardCertificate auth = Certificate(piv, PIV_OBJECTID.X509_PIV_AUTHENTICATION);
@@ -142,7 +142,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void P5_AdminKeyAuthentication()
+        public void Piv_AdminKeyAuthentication()
         {
             PivCardEdge piv = Piv("piv-admin");
             Assert.False(piv.ExternalAuthenticate(0x0C, 0x9B, new byte[32]));
@@ -174,7 +174,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void P6_Personalise()
+        public void Piv_Personalise()
         {
             PivCardEdge piv = Piv("piv-personalise");
             PivCardCertificate cert = Certificate(piv, PIV_OBJECTID.X509_PIV_AUTHENTICATION);

@@ -79,7 +79,7 @@ namespace Security.Tests
         const string Required = "-printerip 127.0.0.1 -username admin -password secret -servername srv -serverip 127.0.0.1";
 
         [Fact]
-        public void S1_BuildsSignsAndUploadsBothPackages()
+        public void Version1_BuildsSignsAndUploadsBothPackages()
         {
             string output;
             Assert.Equal(0, Run("-printerid T1 " + Required + " -secret s3cr3t -single 1 -ssl 1", out output));
@@ -117,7 +117,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void S2_BuildsSignsAndUploadsTheJavaPackage()
+        public void Version2_BuildsSignsAndUploadsTheJavaPackage()
         {
             string output;
             Assert.Equal(0, Run("-version 2 -printerid T2 " + Required, out output));
@@ -133,7 +133,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void S3_Usage()
+        public void Usage()
         {
             string output;
             Assert.Equal(1, Run("", out output));

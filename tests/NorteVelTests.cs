@@ -60,7 +60,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void N1_N2_CardInsertedIsReadAndListed()
+        public void CardInsertedIsReadAndListed()
         {
             int changes = 0;
             CardStatusChangedCallback callback = () => Interlocked.Increment(ref changes);
@@ -70,12 +70,12 @@ namespace Security.Tests
             Assert.Equal("C=US,O=Sample Agency,CN=Jane Sample", (string)reader["card"]["pivAuthCert"]["subject"]);
             Assert.Equal("jane.sample@example.test", (string)reader["card"]["pivAuthCert"]["userPrincipalName"]);
             Assert.Equal("X509", (string)reader["card"]["signatureCert"]["format"]);
-            // N5: the directory user, found by principal name and by certificate mapping, listed once
+            // the directory user, found by principal name and by certificate mapping, listed once
             Assert.Equal("", (string)reader["error"]);
             Assert.Equal("EXAMPLE\\jane.sample", (string)reader["card"]["users"].Single()["sAMCompatibleName"]);
             Readers.Until(() => changes > 0 ? "" : null);
 
-            // N7: the card removed
+            // the card removed
             Directory.Delete(Path.Combine(Readers.Root, "host-list", "card"), true);
             int before = changes;
             Readers.Until(() => (string)Reader("host-list")["error"] == NoCard ? "" : null);
@@ -85,14 +85,14 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void N1_EventQueueDisposedBeforeItStarts()
+        public void EventQueueDisposedBeforeItStarts()
         {
             WinSCardEventQueue queue = (WinSCardEventQueue)Activator.CreateInstance(typeof(WinSCardEventQueue), true);
             Assert.True(Task.Run(() => queue.Dispose()).Wait(10000));
         }
 
         [Fact]
-        public void N3_N4_SignThenVerify()
+        public void SignThenVerify()
         {
             InsertCard("host-sign");
             string signature = Path.GetTempFileName();
@@ -131,7 +131,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void N3_PinErrorsAndUnknownReader()
+        public void SignWithCard_PinErrorsAndUnknownReader()
         {
             InsertCard("host-pin");
             string signature = Path.GetTempFileName();
@@ -152,7 +152,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void N6_RefreshReaders()
+        public void RefreshReaders()
         {
             // a reader in error: its card has no CHUID
             string card = Readers.AddReaderWithCard("host-refresh");
@@ -170,7 +170,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void N5_RefreshUserInfoFollowsTheDirectory()
+        public void RefreshUserInfoFollowsTheDirectory()
         {
             InsertCard("host-users");
             try
@@ -205,7 +205,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void N7_LogCallbackFromTheGivenLevel()
+        public void LogCallbackFromTheGivenLevel()
         {
             List<int> levels = new List<int>();
             PLLogWriterCallback log = (level, message) => { lock (levels) levels.Add(level); };
@@ -220,7 +220,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void N8_CertificateCheckAndVersion()
+        public void CertificateCheckAndVersion()
         {
             Assert.Equal(1, NorteVel.Version());
             NorteVel.SetIgnoreCertificateFailures(false);
