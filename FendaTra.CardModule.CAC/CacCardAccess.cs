@@ -121,7 +121,7 @@ namespace FendaTra.CardModule.CAC
 			while (resp.SW1 == 0x61)
 			{
 				CardCommandAPDU getResponseAPDU = new CardCommandAPDU(
-					0x00
+					CACC.CLA
 					, 0xC0     // GET RESPONSE
 					, 0 // P1
 					, 0 // P2
@@ -137,9 +137,9 @@ namespace FendaTra.CardModule.CAC
 					Array.Resize(ref retData, bufferCount + byteBuff.Length);
 
 					// populate your new parts of the buffer
-					byteBuff.CopyTo(retData, (int)bufferCount);
+					byteBuff.CopyTo(retData, bufferCount);
 					// reset your buffer count
-					bufferCount = (int)retData.Length;
+					bufferCount = retData.Length;
 				}
 			}
 
@@ -193,7 +193,7 @@ namespace FendaTra.CardModule.CAC
 			// Asks for up to 255 bytes (Le = FF). Null is returned when the card answers with a
 			// status other than 9000 or 61xx.
 			CardCommandAPDU readAPDU = new CardCommandAPDU(
-				0x00           // CLA
+				CACC.CLA
 				, CACC.INS_GET_PROPERTIES    // GET PROPERTIES
 				, 0x01		   // P1
 				, 0x00		   // P2
@@ -234,7 +234,7 @@ namespace FendaTra.CardModule.CAC
 			while (remaining > 0)
 			{
                 request[1] = (byte)(remaining > maxChunk ? maxChunk : remaining);
-                CardCommandAPDU    readAPDU = new CardCommandAPDU( CACC.CLA_PROPRIETARY, CACC.INS_READ_BUFFER, (byte)0x00, (byte)0x00, request );
+                CardCommandAPDU    readAPDU = new CardCommandAPDU( CACC.CLA_PROPRIETARY, CACC.INS_READ_BUFFER, 0x00, 0x00, request );
                 CardResponseAPDU    bufferResponse = m_hCard.SendCommand(readAPDU);
 
 				byte[]              respData = parseBufferResponse(bufferResponse);
@@ -318,13 +318,12 @@ namespace FendaTra.CardModule.CAC
 			/***********************************************/
 			// READ BUFFER: tag buffer
 			/***********************************************/
-			byte[] arrFILE_ACTION_READ_BUFFER_BASE = { 0x01, 0x02 };
-			byte[] arrFILE_ACTION_READ_BUFFER = arrFILE_ACTION_READ_BUFFER_BASE;
+			byte[] arrFILE_ACTION_READ_BUFFER = { 0x01, 0x02 };
 
             // The request data holds two bytes: the buffer to read (01 for the tag buffer, 02 for
             // the value buffer, as used here) and the byte count. With P2 = 0 and a count of 2,
             // only the length prefix is read.
-            CardCommandAPDU bufferAPDU = new CardCommandAPDU(CACC.CLA_PROPRIETARY, CACC.INS_READ_BUFFER, (byte)0x00, (byte)0x00, arrFILE_ACTION_READ_BUFFER);
+            CardCommandAPDU bufferAPDU = new CardCommandAPDU(CACC.CLA_PROPRIETARY, CACC.INS_READ_BUFFER, 0x00, 0x00, arrFILE_ACTION_READ_BUFFER);
 			CardResponseAPDU bufferResponse = m_hCard.SendCommand(bufferAPDU);
 
 			byte[] bufferResponseData = parseBufferResponse(bufferResponse);
@@ -338,16 +337,15 @@ namespace FendaTra.CardModule.CAC
 			// 00 gives 26.
 			len = bufferResponseData[0];
 			len = len | bufferResponseData[1] << 8;
-            // Only the low 8 bits of the length fit in the request byte. This also changes
-            // arrFILE_ACTION_READ_BUFFER_BASE, because both names refer to one array.
+            // Only the low 8 bits of the length fit in the request byte.
             arrFILE_ACTION_READ_BUFFER[1] = (byte)len;
 
-			// P2 = 2 starts the read after the two length bytes, so SEG0 holds only tag and length
+			// P2 = 2 starts the read after the two length bytes, so tagBuffer holds only tag and length
 			// pairs.
-			CardCommandAPDU read_buf = new CardCommandAPDU(CACC.CLA_PROPRIETARY, CACC.INS_READ_BUFFER, (byte)0x00, (byte)0x02, arrFILE_ACTION_READ_BUFFER);
+			CardCommandAPDU read_buf = new CardCommandAPDU(CACC.CLA_PROPRIETARY, CACC.INS_READ_BUFFER, 0x00, 0x02, arrFILE_ACTION_READ_BUFFER);
 			CardResponseAPDU read_resp = m_hCard.SendCommand(read_buf);
-			byte[] SEG0 = parseBufferResponse(read_resp);
-			if (SEG0 == null)
+			byte[] tagBuffer = parseBufferResponse(read_resp);
+			if (tagBuffer == null)
 			{
 				throw new ArgumentNullException();
 			}
@@ -358,7 +356,7 @@ namespace FendaTra.CardModule.CAC
 
 			byte[] arrFILE_ACTION_READ_VALUE = { 0x02, 0x02 };
 
-			CardCommandAPDU bufferAPDU2 = new CardCommandAPDU(CACC.CLA_PROPRIETARY, CACC.INS_READ_BUFFER, (byte)0x00, (byte)0x00, arrFILE_ACTION_READ_VALUE);
+			CardCommandAPDU bufferAPDU2 = new CardCommandAPDU(CACC.CLA_PROPRIETARY, CACC.INS_READ_BUFFER, 0x00, 0x00, arrFILE_ACTION_READ_VALUE);
 			CardResponseAPDU bufferResponse2 = m_hCard.SendCommand(bufferAPDU2);
 
 			// Under ISO 7816-4, status 6982 means the security status is not satisfied. A
@@ -378,50 +376,50 @@ namespace FendaTra.CardModule.CAC
             arrFILE_ACTION_READ_VALUE[1] = (byte)valueLen;
 
 
-			// P2 = 2 again skips the length prefix, so SEG1 holds only the concatenated values.
-			CardCommandAPDU read_buf2 = new CardCommandAPDU(CACC.CLA_PROPRIETARY, CACC.INS_READ_BUFFER, (byte)0x00, (byte)0x02, arrFILE_ACTION_READ_VALUE);
+			// P2 = 2 again skips the length prefix, so valueBuffer holds only the concatenated values.
+			CardCommandAPDU read_buf2 = new CardCommandAPDU(CACC.CLA_PROPRIETARY, CACC.INS_READ_BUFFER, 0x00, 0x02, arrFILE_ACTION_READ_VALUE);
 			CardResponseAPDU read_resp2 = m_hCard.SendCommand(read_buf2);
 
-			byte[] SEG1 = parseBufferResponse(read_resp2);
-			if (SEG1 == null)
+			byte[] valueBuffer = parseBufferResponse(read_resp2);
+			if (valueBuffer == null)
 			{
 				throw new ArgumentNullException();
 			}
 
 			/***********************************************/
 
-			int _len, _offset, _l;
-			byte _c;
-			_len = _offset = 0;
+			int itemLength, valueOffset, tagIndex;
+			byte tag;
+			itemLength = valueOffset = 0;
 
-			CardDataObjectList temp2 = new CardDataObjectList();
+			CardDataObjectList items = new CardDataObjectList();
 
-			_l = 0;
+			tagIndex = 0;
 
 			// Walks the tag buffer two bytes at a time, one tag byte then one length byte. Each
 			// length takes the next bytes of the value buffer in order, so tags and values must
 			// stay aligned. For example, tag bytes 01 05 03 07 with len = 4 give tag 01 the value
 			// bytes 0..4 and tag 03 the value bytes 5..11.
-			while (_l < len)
+			while (tagIndex < len)
 			{
-				_c = SEG0[_l++];
-				_len = SEG0[_l++];
+				tag = tagBuffer[tagIndex++];
+				itemLength = tagBuffer[tagIndex++];
 
-				byte[] _temp3 = new byte[_len];
+				byte[] value = new byte[itemLength];
 
 				// A length that would run past the end of the value buffer throws here, so a
 				// truncated value is never copied.
-				if (!(_offset + _len <= SEG1.Length))
+				if (!(valueOffset + itemLength <= valueBuffer.Length))
                 {
 					throw new ApplicationException("tlvParse(): _offset + _len > pSeg1.Length");
 				}
 
-				Array.Copy(SEG1, _offset, _temp3, 0, _len);
-				temp2.Add(_c, _temp3);
-				_offset = _offset + _temp3.Length;
+				Array.Copy(valueBuffer, valueOffset, value, 0, itemLength);
+				items.Add(tag, value);
+				valueOffset = valueOffset + value.Length;
 			}
             // The pairs are rebuilt into one record in the order the tag buffer lists them.
-            return temp2.Generate(CardDataObjectEncoding.Simple);
+            return items.Generate(CardDataObjectEncoding.Simple);
 		}
 
         /// <summary>
@@ -448,7 +446,7 @@ namespace FendaTra.CardModule.CAC
 
             // P1 = 02 selects by file identifier under the current applet, so the applet must be
             // selected first. Only 9000 counts as success.
-            CardCommandAPDU cmdAPDU = new CardCommandAPDU(0x00, (byte)0xA4, (byte)0x02, (byte)0x00, objectId);
+            CardCommandAPDU cmdAPDU = new CardCommandAPDU(CACC.CLA, 0xA4, 0x02, 0x00, objectId);
             CardResponseAPDU response = m_hCard.SendCommand(cmdAPDU);
             if (response.SW == 0x9000)
             {
@@ -476,9 +474,9 @@ namespace FendaTra.CardModule.CAC
 			// SELECT applet by AID
 			/***********************************************/
 			CardCommandAPDU cardCommandAPDU = new CardCommandAPDU(
-				0x00
+				CACC.CLA
 				, 0xA4
-				, (byte)0x04
+				, 0x04
 				, 0
 				, aid
 				);
@@ -498,7 +496,7 @@ namespace FendaTra.CardModule.CAC
                 while (cardResponseAPDU.SW1 == 0x61)
                 {
                     CardCommandAPDU getResponseAPDU = new CardCommandAPDU(     // GET RESPONSE
-                        0x00, 0xC0, 0, 0, 
+                        CACC.CLA, 0xC0, 0, 0, 
                         cardResponseAPDU.SW2
                     );
 
@@ -626,7 +624,7 @@ namespace FendaTra.CardModule.CAC
             m_data                               = null;
 
 			int idxStart = 0;
-			int TLVs, currentByte, loopCount;
+			int TLVs;
 			CardDataObject tlv = null;
             // Null and empty input both throw, so every constructed instance holds data.
             if (personInstanceData == null || personInstanceData.Length == 0)
@@ -635,15 +633,12 @@ namespace FendaTra.CardModule.CAC
 				                               , "personInstanceData == null || personInstanceData.Length == 0");
             }
 			TLVs = personInstanceData.Length;
-			loopCount = 0;
 			
 			while (idxStart < personInstanceData.Length)
 			{
-				currentByte = idxStart;
-				tlv = null;
 				// Parse advances idxStart past each BER object, which ends the loop at the end of
 				// the input.
-				tlv = CardDataObject.Parse(personInstanceData, ref idxStart, ref TLVs, CardDataObjectEncoding.Ber);
+				tlv = CardDataObject.Parse(personInstanceData, ref idxStart, ref TLVs, CardDataObjectEncoding.BER);
 
 				switch (tlv.Tag)
 				{
@@ -667,8 +662,6 @@ namespace FendaTra.CardModule.CAC
 				    case 0x66: if (tlv.Length != 0) m_dateDemographicDataOnChipExpires = tlv.Value; break;
 				    case 0x67: if (tlv.Length != 0) m_cardInstanceIdentifier = tlv.Value; break;
 				}
-
-				loopCount++;
 			}
 
 			// The whole input is kept, and ToString uses it as its data-present check.

@@ -45,10 +45,10 @@ namespace FendaTra.CardModule.CAC
 			{
 				throw new System.ArgumentNullException("personnelInstanceData", "Required data member is missing or null");
 			}
-			int remainingBytes = (int)personnelInstanceData.Length;
+			int remainingBytes = personnelInstanceData.Length;
 			// Parse moves position forward past each field, so the loop ends once the whole buffer
 			// has been consumed.
-			for (int iteration = 0; position < (int)personnelInstanceData.Length; iteration++)
+			for (int iteration = 0; position < personnelInstanceData.Length; iteration++)
 			{
 				int start = position;
 				Subsembly.SmartCard.CardDataObject cardDataObject = null;
@@ -60,7 +60,7 @@ namespace FendaTra.CardModule.CAC
 				switch (cardDataObject.Tag)
 				{
 					// DoD Contractor Functional Code
-					case (int)0x19:
+					case 0x19:
 					{
 						// A zero-length field leaves the member null, so its property returns an
 						// empty string rather than empty hex.
@@ -72,7 +72,7 @@ namespace FendaTra.CardModule.CAC
 					}
 
 					// U.S. Government Agency/Sub-Agency Code
-					case (int)0x20:
+					case 0x20:
 					{
 						if (cardDataObject.Length != 0)
 						{
@@ -82,7 +82,7 @@ namespace FendaTra.CardModule.CAC
 					}
 
 					// Branch of Service
-					case (int)0x24:
+					case 0x24:
 					{
 						if (cardDataObject.Length != 0)
 						{
@@ -92,7 +92,7 @@ namespace FendaTra.CardModule.CAC
 					}
 
 					// Pay Grade
-					case (int)0x25:
+					case 0x25:
 					{
 						if (cardDataObject.Length != 0)
 						{
@@ -102,7 +102,7 @@ namespace FendaTra.CardModule.CAC
 					}
 
 					// Rank
-					case (int)0x26:
+					case 0x26:
 					{
 						if (cardDataObject.Length != 0)
 						{
@@ -112,7 +112,7 @@ namespace FendaTra.CardModule.CAC
 					}
 
 					// Personnel Category Code
-					case (int)0x34:
+					case 0x34:
 					{
 						if (cardDataObject.Length != 0)
 						{
@@ -122,7 +122,7 @@ namespace FendaTra.CardModule.CAC
 					}
 
 					// Non-U.S. Government Agency/Sub-Agency Code
-					case (int)0x35:
+					case 0x35:
 					{
 						if (cardDataObject.Length != 0)
 						{
@@ -132,7 +132,7 @@ namespace FendaTra.CardModule.CAC
 					}
 
 					// Pay Plan Code
-					case (int)0x36:
+					case 0x36:
 					{
 						if (cardDataObject.Length != 0)
 						{
@@ -142,7 +142,7 @@ namespace FendaTra.CardModule.CAC
 					}
 
 					// Personnel Entitlement Condition Type(s) Code
-					case (int)0xD3:
+					case 0xD3:
 					{
 						if (cardDataObject.Length != 0)
 						{

@@ -13,7 +13,6 @@ namespace Subsembly.SmartCard
         Simple,
         TagLength,
         BER,
-        Ber = BER,
         PRIMITIVE
     }
 
