@@ -64,11 +64,9 @@ namespace FendaTra.CardModule.PIV
 			nDataLen = obj.Length;
 
 			// loop, extracting all the objects
-			int i = 0;
 			// Each Parse call moves iNextByte past one item, so the loop ends once the last item
 			// has been consumed.
 			while (iNextByte < cardCapabilityData.Length) {
-				int objDataOffset = iNextByte;
 				CardDataObject dataObj = null;
 
 				// Bit 0x20 of the tag byte is cleared so that Parse accepts every item as
@@ -81,7 +79,7 @@ namespace FendaTra.CardModule.PIV
 				dataObj = CardDataObject.Parse(cardCapabilityData, ref iNextByte, ref nDataLen, CardDataObjectEncoding.PRIMITIVE);
 				// The switch matches on the saved tag byte, not the masked one, so 0xF0 stays 0xF0
 				// even though it was parsed as 0xD0.
-				dataObj.Tag = (int)tag;
+				dataObj.Tag = tag;
 				// Restores the caller's byte, so the array kept later holds the data exactly as it
 				// was received.
 				cardCapabilityData[tagOffset] = tag;
@@ -89,7 +87,7 @@ namespace FendaTra.CardModule.PIV
 				// Tags not listed here are read past and dropped. ErrorDetectionCode has no case,
 				// so it is never filled from the data.
 				switch (dataObj.Tag) {
-					case 0xF0:
+					case (int)PIV_TAG.CARD_IDENTIFIER:
 						// Items with zero length are skipped and their field stays null. The
 						// matching property then returns an empty string, which ToString leaves
 						// out. A repeated tag overwrites the earlier value.
@@ -97,73 +95,71 @@ namespace FendaTra.CardModule.PIV
 							m_vbDataItem_CardIdentifier = dataObj.Value;
 						break;
 
-					case 0xF1:
+					case (int)PIV_TAG.CAPABILITY_CONTAINER_VERSION_NUMBER:
 						if (dataObj.Length != 0)
 							m_vbDataItem_CapabilityContainerVersionNumber = dataObj.Value;
 						break;
 
-					case 0xF2:
+					case (int)PIV_TAG.CAPABILITY_GRAMMAR_VERSION_NUMBER:
 						if (dataObj.Length != 0)
 							m_vbDataItem_CapabilityGrammarVersionNumber = dataObj.Value;
 						break;
 
-					case 0xF3:
+					case (int)PIV_TAG.APPLICATIONS_CARD_URL:
 						if (dataObj.Length != 0)
 							m_vbDataItem_ApplicationsCardURL = dataObj.Value;
 						break;
 
-					case 0xF4:
+					case (int)PIV_TAG.PKCS_15:
 						if (dataObj.Length != 0)
 							m_vbDataItem_PKCS15 = dataObj.Value;
 						break;
 
-					case 0xF5:
+					case (int)PIV_TAG.REGISTERED_DATA_MODEL_NUMBER:
 						if (dataObj.Length != 0)
 							m_vbDataItem_RegisteredDataModelNumber = dataObj.Value;
 						break;
 
-					case 0xF6:
+					case (int)PIV_TAG.ACCESS_CONTROL_RULE_TABLE:
 						if (dataObj.Length != 0)
 							m_vbDataItem_AccessControlRuleTable = dataObj.Value;
 						break;
 
-					case 0xF7:
+					case (int)PIV_TAG.CARD_APDUS:
 						if (dataObj.Length != 0)
 							m_vbDataItem_CardAPDUs = dataObj.Value;
 						break;
 
-					case 0xFA:
+					case (int)PIV_TAG.REDIRECTION_TAG:
 						if (dataObj.Length != 0)
 							m_vbDataItem_RedirectionTag = dataObj.Value;
 						break;
 
-					case 0xFB:
+					case (int)PIV_TAG.CAPABILITY_TUPLES:
 						if (dataObj.Length != 0)
 							m_vbDataItem_CapabilityTuples = dataObj.Value;
 						break;
 
-					case 0xFC:
+					case (int)PIV_TAG.STATUS_TUPLES:
 						if (dataObj.Length != 0)
 							m_vbDataItem_StatusTuples = dataObj.Value;
 						break;
 
-					case 0xFD:
+					case (int)PIV_TAG.NEXT_CCC:
 						if (dataObj.Length != 0)
 							m_vbDataItem_NextCCC = dataObj.Value;
 						break;
 
-					case 0xE3:
+					case (int)PIV_TAG.EXTENDED_APPLICATION_CARD_URL:
 						if (dataObj.Length != 0)
 							m_vbDataItem_ExtendedApplicationCardURL = dataObj.Value;
 						break;
 
-					case 0xB4:
+					case (int)PIV_TAG.SECURITY_OBJECT_BUFFER:
 						if (dataObj.Length != 0)
 							m_vbDataItem_SecurityObjectBuffer = dataObj.Value;
 						break;
 				}
-
-				i++;
 			}
 
 			// now that everything is parsed, keep the original byte array

@@ -77,11 +77,9 @@ namespace FendaTra.CardModule.PIV
             start = rawX509CertContainerData.Length - cardDataOuter.Length;
             length = cardDataOuter.Length;
 
-            int id = 0;
             /** go through the document and pull out items and values */
             while (start < rawX509CertContainerData.Length)
             {
-                int recordstart = start;
 
                 CardDataObject cardData = null;
 
@@ -108,7 +106,7 @@ namespace FendaTra.CardModule.PIV
                             m_vbDataItem_X509 = cardData.Value;
 
                         // Check to see if its GZIP compressed.
-                        if (cardData.Length > 0 && cardData.Value[0] == (byte)0x1F)
+                        if (cardData.Length > 0 && cardData.Value[0] == 0x1F)
                         {
                             // 0x1F is the first byte of a GZIP header, while a DER certificate
                             // starts with 0x30, so one byte is enough to tell them apart.
@@ -152,7 +150,6 @@ namespace FendaTra.CardModule.PIV
                     {
                     }
                 }
-                id++;
             }
             // The caller's array is kept by reference, with every masked tag byte already
             // restored.
@@ -250,8 +247,8 @@ namespace FendaTra.CardModule.PIV
             // byte, 0xFE empty }. The certificate goes in unchanged, so it must not already be
             // GZIP data.
             CardDataObject tag_x509 = new CardDataObject((byte)PIV_TAG.CERTIFICATE, rawX509Cert);
-            byte[] discoveryData = new byte[1] { 0x00 };
-            CardDataObject tag_certinfo = new CardDataObject((byte)PIV_TAG.CERTIFICATE_INFO, discoveryData);
+            byte[] certInfoData = new byte[1] { 0x00 };
+            CardDataObject tag_certinfo = new CardDataObject((byte)PIV_TAG.CERTIFICATE_INFO, certInfoData);
             CardDataObject tag_error = new CardDataObject((byte)PIV_TAG.ERROR_DETECTION_CODE);
 
             CardDataObjectList tag_list = new CardDataObjectList();

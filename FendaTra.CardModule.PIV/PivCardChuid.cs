@@ -50,9 +50,7 @@ namespace FendaTra.CardModule.PIV
 			nDataLen = obj.Length;
 
 			// loop, extracting all the objects
-			int i = 0;
 			while (iNextByte < chuidData.Length) {
-				int objDataOffset = iNextByte;
 				CardDataObject dataObj = null;
 
 				byte tag = chuidData[iNextByte];		// temporarily disable the constructed bits, for parsing
@@ -61,7 +59,7 @@ namespace FendaTra.CardModule.PIV
 				// back right after. The caller's array is modified in the meantime.
 				chuidData[iNextByte] &= 0xDF;
 				dataObj = CardDataObject.Parse(chuidData, ref iNextByte, ref nDataLen, CardDataObjectEncoding.PRIMITIVE);
-				dataObj.Tag = (int)tag;
+				dataObj.Tag = tag;
 				chuidData[tagOffset] = tag;
 
 				// Signature, error detection code and unknown tags are read past but not stored.
@@ -86,8 +84,6 @@ namespace FendaTra.CardModule.PIV
 							m_vbDataItem_EXP_DATE = dataObj.Value;
 						break;
 				}
-
-				i++;
 			}
 
 			// now that everything is parsed, keep the original byte array

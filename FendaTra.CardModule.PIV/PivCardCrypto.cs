@@ -22,14 +22,13 @@ namespace FendaTra.CardModule.PIV
             int SIZE = 16;
             byte[] subKey1 = new byte[SIZE];
             byte[] subKey2 = new byte[SIZE];
-            byte[] mac = new byte[SIZE];
 
-            bool rbool = generateSubKeys(SP800_38B_EXAMPLE_2_K, ref subKey1, ref subKey2);
+            generateSubKeys(SP800_38B_EXAMPLE_2_K, ref subKey1, ref subKey2);
             if (CardHex.IsEqual(subKey1, SP800_38B_EXAMPLE_2_RK) == false || CardHex.IsEqual(subKey2, SP800_38B_EXAMPLE_2_K2) == false)
             {
                 throw (new Exception("ERROR: CMAC integrity: self-test for subkey generation failed."));
             }
-            mac = MAC(SP800_38B_EXAMPLE_3_M, SP800_38B_EXAMPLE_2_RK, SP800_38B_EXAMPLE_2_K2);
+            byte[] mac = MAC(SP800_38B_EXAMPLE_3_M, SP800_38B_EXAMPLE_2_RK, SP800_38B_EXAMPLE_2_K2);
             byte[] t = pivAes.Encrypt(mac, SP800_38B_EXAMPLE_2_K);
             if (CardHex.IsEqual(t, SP800_38B_EXAMPLE_2_T) == false)
             {
@@ -45,43 +44,42 @@ namespace FendaTra.CardModule.PIV
             {
                 return null;
             }
-            byte[] generatedMac = new byte[messageToMac.Length];
-            System.Array.Copy(messageToMac, 0, generatedMac, 0, generatedMac.Length);
+            byte[] message = new byte[messageToMac.Length];
+            System.Array.Copy(messageToMac, 0, message, 0, message.Length);
 
             int blocklenAes = 16;
             byte[] subKey1 = new byte[blocklenAes];
             byte[] subKey2 = new byte[blocklenAes];
-            byte[] mac = new byte[blocklenAes];
 
             PivCardCryptoAes pivAes = new PivCardCryptoAes();
 
-            bool rbool = generateSubKeys(aes256key, ref subKey1, ref subKey2);
+            generateSubKeys(aes256key, ref subKey1, ref subKey2);
 
             byte[] resultMac = null;
-            int numMacBlocks = generatedMac.Length / blocklenAes;
+            int numMacBlocks = message.Length / blocklenAes;
             if (0 == numMacBlocks) numMacBlocks = 1;
-            bool msgIsBlocklenAlligned = (generatedMac.Length == numMacBlocks * blocklenAes);
+            bool msgIsBlocklenAlligned = (message.Length == numMacBlocks * blocklenAes);
 
             // Last Block:
-            int configStart;
+            int lastBlockStart;
             if (msgIsBlocklenAlligned)
             {//[1]: If the message block is complete (size b): K1 xor last block
-                configStart = generatedMac.Length - blocklenAes;
+                lastBlockStart = message.Length - blocklenAes;
                 for (int index = 0; index < blocklenAes; index++)
                 {
-                    generatedMac[index + configStart] = (byte)(subKey1[index] ^ generatedMac[index + configStart]);
+                    message[index + lastBlockStart] = (byte)(subKey1[index] ^ message[index + lastBlockStart]);
                 }
-                resultMac = pivAes.Encrypt(generatedMac, aes256key);
+                resultMac = pivAes.Encrypt(message, aes256key);
             }
             else
             {//[2]: if not complete: Pad it! pad+ xor K2 | 0x80 + (size 16 - (generated message))
-                byte[] paddedMac = iso7816Padding(generatedMac, blocklenAes, generatedMac.Length == 0);
-                configStart = paddedMac.Length - blocklenAes;
+                byte[] paddedMessage = iso7816Padding(message, blocklenAes, message.Length == 0);
+                lastBlockStart = paddedMessage.Length - blocklenAes;
                 for (int index = 0; index < blocklenAes; index++)
                 {
-                    paddedMac[index + configStart] = (byte)(subKey2[index] ^ paddedMac[index + configStart]);
+                    paddedMessage[index + lastBlockStart] = (byte)(subKey2[index] ^ paddedMessage[index + lastBlockStart]);
                 }
-                resultMac = pivAes.Encrypt(paddedMac, aes256key);
+                resultMac = pivAes.Encrypt(paddedMessage, aes256key);
             }
             if (resultMac.Length > blocklenAes)
             {
@@ -128,7 +126,7 @@ namespace FendaTra.CardModule.PIV
             {
                 byte[] padding = new byte[SIZE];
                 System.Array.Copy(msg, padding, msg.Length);
-                padding[msg.Length] = (byte)0x80;
+                padding[msg.Length] = 0x80;
 
                 for (int i = 0; i < SIZE; i++)
                 {

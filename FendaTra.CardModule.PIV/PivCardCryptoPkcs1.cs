@@ -186,8 +186,8 @@ namespace FendaTra.CardModule.PIV
             {
                 return false;
             }
-            byte[] bufSignScr = Sign(text);
-            if (!CardHex.IsEqual(bufSignScr, signature))
+            byte[] textSignature = Sign(text);
+            if (!CardHex.IsEqual(textSignature, signature))
             {
                 return false;
             }
@@ -210,7 +210,7 @@ namespace FendaTra.CardModule.PIV
             }
 
             byte localChunkSize = 0;
-            byte[] nistExponent = { 0x82, 0x01, 0x06 };
+            byte[] templateLength = { 0x82, 0x01, 0x06 };
             byte[] challengeLength = { 0x82, 0x01, 0x00 };
 
             byte[] generalAuthenticateCommandData = {
@@ -228,15 +228,15 @@ namespace FendaTra.CardModule.PIV
                  0x00,              // Length, set below.
             };
             localChunkSize = 0x80;
-            generalAuthenticateCommandData[1] = nistExponent[0];
-            generalAuthenticateCommandData[2] = nistExponent[1];
-            generalAuthenticateCommandData[3] = nistExponent[2];
+            generalAuthenticateCommandData[1] = templateLength[0];
+            generalAuthenticateCommandData[2] = templateLength[1];
+            generalAuthenticateCommandData[3] = templateLength[2];
 
             generalAuthenticateCommandData[7] = challengeLength[0];
             generalAuthenticateCommandData[8] = challengeLength[1];
             generalAuthenticateCommandData[9] = challengeLength[2];
 
-            CardCommandAPDU apduComputeSignature = new CardCommandAPDU(0x10, INS_GENERAL_AUTHENTICATE, 0x07, //algorithm RSA 2048
+            CardCommandAPDU apduComputeSignature = new CardCommandAPDU(PIVC.CLA_CHAINING, INS_GENERAL_AUTHENTICATE, PIVC.ALGOID_RSA2048,
                  m_keyReference, //key reference
                  generalAuthenticateCommandData);
             apduComputeSignature.AppendData(final_hash, 0, localChunkSize);
@@ -252,7 +252,7 @@ namespace FendaTra.CardModule.PIV
             data = new byte[0x80];
             Array.Copy(final_hash, localChunkSize, data, 0, 0x80);
 
-            CardCommandAPDU apduComputeSignature2 = new CardCommandAPDU(0x00, INS_GENERAL_AUTHENTICATE, 0x07, //algorithm RSA 2048
+            CardCommandAPDU apduComputeSignature2 = new CardCommandAPDU(PIVC.CLA, INS_GENERAL_AUTHENTICATE, PIVC.ALGOID_RSA2048,
                  m_keyReference, //key reference
                  data,
                  0x100);
@@ -269,7 +269,7 @@ namespace FendaTra.CardModule.PIV
             if (apduComputeSignatureResponse.SW1 == 0x61)
             {
                 int arg = apduComputeSignatureResponse.SW2;
-                CardCommandAPDU cmd = new CardCommandAPDU(0x00, INS_GET_RESPONSE, 0x00, 0x00, (int)arg);
+                CardCommandAPDU cmd = new CardCommandAPDU(PIVC.CLA, INS_GET_RESPONSE, 0x00, 0x00, arg);
                 CardResponseAPDU aResAPDU = m_aCard.SendCommand(cmd);
 
                 if (aResAPDU.IsSuccessful)

@@ -74,7 +74,7 @@ namespace FendaTra.CardModule.PIV
 			Array.Copy (oldKey, newData, 8) ;
 			Array.Copy (newKey, 0, newData, 8, 8) ;
 			
-			CardCommandAPDU card_command = new CardCommandAPDU(0, 0x24, 0, (byte) keyReference,  newData) ;   
+			CardCommandAPDU card_command = new CardCommandAPDU(PIVC.CLA, PIVC.INS_CHANGE_REFERENCE_DATA, 0, (byte) keyReference,  newData) ;   
 
 			CardResponseAPDU card_response  = m_aCard.SendCommand(card_command) ;
 			
@@ -101,7 +101,7 @@ namespace FendaTra.CardModule.PIV
 					// tries remain.
 					if ((card_response.SW  & 0xFFF0) == 0x63C0)
 					{
-						int num_of_tries = ((int) card_response.SW2) & 0x0000000f ;
+						int num_of_tries = card_response.SW2 & 0x0000000f ;
 						m_lastErrorMessage = "Wrong PIN. You have " + num_of_tries + " left before the PIN is blocked." ;
 						return (false);
 					}
@@ -151,7 +151,7 @@ namespace FendaTra.CardModule.PIV
 			// Block size is 8 bytes by default and 16 for algoType 0x0C. challenge1 and data2 are
 			// sized for the 16-byte case.
 			byte blockSize = 8;
-			if (algoType == 0x0c)
+			if (algoType == PIVC.ALGOID_AES256_ECB)
 				{
 				blockSize = 16 ;
 				keySize = 32 ;
@@ -159,13 +159,13 @@ namespace FendaTra.CardModule.PIV
 				
 			int authDataLength = 4 + blockSize ;	// 4 bytes for the header 0x7c 0x82 0x81 0x00 for the first data block
 			// Template 7C 02 81 00 asks the card for a fresh challenge (tag 81, empty).
-			data1[0] = 0x7c ;
+			data1[0] = (byte)PIV_TAG.AUTHENTICATION_TEMPLATE ;
 			data1[1] = 0x02 ;
-			data1[2] = 0x81 ;
+			data1[2] = PIVC.PIV_REF_CHALLENGE ;
 			data1[3] = 0x00 ;
 			
 			
-			CardCommandAPDU card_command1 = new CardCommandAPDU(0, 0x87, algoType, keyReference, data1, 0x100);
+			CardCommandAPDU card_command1 = new CardCommandAPDU(PIVC.CLA, PIVC.INS_GENERAL_AUTHENTICATE, algoType, keyReference, data1, 0x100);
 
 			CardResponseAPDU card_response1  = m_aCard.SendCommand(card_command1) ;
 			if (!card_response1.IsSuccessful)
@@ -188,15 +188,15 @@ namespace FendaTra.CardModule.PIV
 			byte[] encryptedResponse = null;
 			switch (algoType)
 			{
-				case 0x03:
+				case PIVC.ALGOID_TDES_3KEY_ECB:
 					return (false) ;
 
-				case 0x0C:
+				case PIVC.ALGOID_AES256_ECB:
 					PivCardCryptoAes crypto = new PivCardCryptoAes() ;
 					encryptedResponse = crypto.Encrypt(challenge1, keyValue)  ;
 					break;
 
-				case 0x06:		// for testing only -we should not have rsa on the card
+				case PIVC.ALGOID_RSA1024:		// for testing only -we should not have rsa on the card
 					return (false) ;
 
 				default:
@@ -204,18 +204,18 @@ namespace FendaTra.CardModule.PIV
 			}
 
 			// fill in the response for the card
-			data2[0] = 0x7c ;
+			data2[0] = (byte)PIV_TAG.AUTHENTICATION_TEMPLATE ;
 			// Builds 7C (blockSize+2) 82 blockSize, e.g. 7C 12 82 10 for a 16-byte block, followed
 			// by the encrypted challenge.
 			data2[1] =  (byte) (blockSize +2) ;
-			data2[2] = 0x82 ;
+			data2[2] = PIVC.PIV_REF_RESPONSE ;
 			data2[3] = blockSize ;
 
 
 
 			// Only the first blockSize bytes of the encryption result are sent.
 			Array.Copy (encryptedResponse, 0, data2, 4, blockSize) ;
-			CardCommandAPDU card_command2 = new CardCommandAPDU(0, 0x87, algoType, keyReference, data2, 0x100);
+			CardCommandAPDU card_command2 = new CardCommandAPDU(PIVC.CLA, PIVC.INS_GENERAL_AUTHENTICATE, algoType, keyReference, data2, 0x100);
 			CardResponseAPDU card_response2  = m_aCard.SendCommand(card_command2) ;
 			if (!card_response2.IsSuccessful)
 			{
@@ -247,13 +247,12 @@ namespace FendaTra.CardModule.PIV
 		public byte[] GenerateKeyPair(byte keyReference, byte algorithmIdentifier )
 		{
 			// Template AC 08 80 01 <alg> 81 03 01 00 01. The 0x08 covers the 8 bytes that follow.
-			// Byte 2 is CARD_CHALLENGE_LENGTH, whose value 128 is 0x80, the mechanism tag. Byte 4
-			// is overwritten with the algorithm identifier, and 81 03 01 00 01 carries the 3-byte
-			// exponent.
-			byte[]  blob1 = new byte[] { 0xAC, 0x08, CARD_CHALLENGE_LENGTH, 0x01, 0x00, 0x81, 0x03, 0x01, 0x00, 0x01 };
+			// Byte 2 is 0x80, the mechanism tag. Byte 4 is overwritten with the algorithm
+			// identifier, and 81 03 01 00 01 carries the 3-byte exponent.
+			byte[]  blob1 = new byte[] { 0xAC, 0x08, 0x80, 0x01, 0x00, 0x81, 0x03, 0x01, 0x00, 0x01 };
 			blob1[4] = algorithmIdentifier ;
 
-			CardCommandAPDU card_command = new CardCommandAPDU(0, 0x47, 0, keyReference, blob1, 256);
+			CardCommandAPDU card_command = new CardCommandAPDU(PIVC.CLA, PIVC.INS_GENERATE_ASYMMETRIC_KEY_PAIR, 0, keyReference, blob1, 256);
 		
 			CardResponseAPDU card_response  = m_aCard.SendCommand(card_command) ;
 			
@@ -270,7 +269,7 @@ namespace FendaTra.CardModule.PIV
 			if (card_response.SW1 == 0x61)		// response data is > 256 possible for 3072 RSA
 			{
 				int bufDataMore = card_response.SW2 ;
-				CardCommandAPDU cc_next = new CardCommandAPDU(0, 0xC0, 0x00, 0x00, bufDataMore) ;   
+				CardCommandAPDU cc_next = new CardCommandAPDU(PIVC.CLA, 0xC0, 0x00, 0x00, bufDataMore) ;   
 				card_response  = m_aCard.SendCommand(cc_next) ;
 				byte[]  bufDataCont = card_response.GetData();
 				Array.Resize(ref bufData, bufDataOffset + bufDataCont.Length);
@@ -304,7 +303,7 @@ namespace FendaTra.CardModule.PIV
 			{
 				throw new ArgumentNullException() ;
 			}
-			CardCommandAPDU aCmd = new CardCommandAPDU( 0x00, 0xCB, 0x3F, 0xFF, keyOid, 0);
+			CardCommandAPDU aCmd = new CardCommandAPDU( PIVC.CLA, PIVC.INS_GET_DATA, 0x3F, 0xFF, keyOid, 0);
 
 			CardResponseAPDU aResp = m_aCard.SendCommand(aCmd);
 
@@ -329,7 +328,7 @@ namespace FendaTra.CardModule.PIV
 			{
 				// Send 'Get Response' command APDU
 				int bufDataMore = aResp.SW2;
-				CardCommandAPDU cc_next = new CardCommandAPDU(0, 0xC0, 0x00, 0x00, bufDataMore) ;   
+				CardCommandAPDU cc_next = new CardCommandAPDU(PIVC.CLA, 0xC0, 0x00, 0x00, bufDataMore) ;   
 				aResp  = m_aCard.SendCommand(cc_next) ;
 
 				if (aResp.SW1 == 0x61 || aResp.SW == 0x9000)  
@@ -365,20 +364,20 @@ namespace FendaTra.CardModule.PIV
 			CardResponseAPDU aResp ;
 			CardCommandAPDU aCmd;
 
-			aCmd= new CardCommandAPDU(0, 0x87, algorithmReference, keyReference, 256) ;
+			aCmd= new CardCommandAPDU(PIVC.CLA, PIVC.INS_GENERAL_AUTHENTICATE, algorithmReference, keyReference, 256) ;
 
 			// For a 128-byte challenge this builds 7C 81 85 82 00 81 81 80 and then the challenge.
 			// 0x85 = 133 covers 82 00 (2 bytes), 81 81 80 (3 bytes) and the 128 data bytes.
-			if (algorithmReference == 0x06)
+			if (algorithmReference == PIVC.ALGOID_RSA1024)
 			{
-				aCmd.AppendData((byte) 0x7C) ;
+				aCmd.AppendData((byte)PIV_TAG.AUTHENTICATION_TEMPLATE) ;
 				aCmd.AppendData((byte) 0x81) ;
 				aCmd.AppendData((byte) (challenge.Length+5)) ;
 
-				aCmd.AppendData((byte) 0x82) ;
+				aCmd.AppendData(PIVC.PIV_REF_RESPONSE) ;
 				aCmd.AppendData((byte) 0x00) ;
 
-				aCmd.AppendData((byte) 0x81) ;
+				aCmd.AppendData(PIVC.PIV_REF_CHALLENGE) ;
 				aCmd.AppendData((byte) (challenge.Length + 1));		// L of indirect reference to data object containing response to challenge
 				aCmd.AppendData((byte)  challenge.Length) ;
 				aCmd.AppendData(challenge) ;
@@ -415,7 +414,7 @@ namespace FendaTra.CardModule.PIV
 						{
 							if (CardHex.IsEqual(responseData, 0,  hdr_resp, 0, hdr_resp.Length))
 							{
-								byte[] cryptogram = new byte[128] ;
+								byte[] cryptogram = new byte[CARD_CHALLENGE_LENGTH] ;
 								Array.Copy(responseData, hdr_resp.Length, cryptogram, 0, challenge.Length) ;
 								return (cryptogram) ;
 							}
@@ -439,7 +438,7 @@ namespace FendaTra.CardModule.PIV
 					return (null);
 				}
 			}
-			else if (algorithmReference == 7)
+			else if (algorithmReference == PIVC.ALGOID_RSA2048)
 			{
 				int offset = 0 ;
 				// The 2048-bit path only accepts a challenge of exactly 256 bytes.
@@ -449,7 +448,7 @@ namespace FendaTra.CardModule.PIV
 					}
 				
 				// chain the command because challenge length exceeds 255 bytes
-				aCmd.CLA = 0x10 ;  // we need command chaining
+				aCmd.CLA = PIVC.CLA_CHAINING ;  // we need command chaining
 				// 7C 82 01 06 declares 262 bytes: 82 00 (2 bytes), 81 82 01 00 (4 bytes) and 256
 				// challenge bytes. The first chunk carries this 10-byte header plus 245 challenge
 				// bytes, 255 bytes in all, with CLA 0x10 marking that more follows.
@@ -466,7 +465,7 @@ namespace FendaTra.CardModule.PIV
 
 				offset = 255-cmdHeader.Length ;
 				// The last chunk is sent with CLA 0 and carries the remaining 11 challenge bytes.
-				aCmd.CLA = 00;
+				aCmd.CLA = PIVC.CLA;
 
 				aCmd.SetData(challenge, offset, challenge.Length-offset) ;
 				aResp = m_aCard.SendCommand(aCmd) ;
@@ -488,7 +487,7 @@ namespace FendaTra.CardModule.PIV
 				byte[] resp1 = new byte[responseData.Length - hdr_resp.Length] ;
 				Array.Copy (responseData, hdr_resp.Length, resp1, 0, resp1.Length) ;
 				// second command to get the 8 byte cryptogram
-				CardCommandAPDU aCmd2= new CardCommandAPDU(0, 0xC0, 0x00, 0x00, 8) ;
+				CardCommandAPDU aCmd2= new CardCommandAPDU(PIVC.CLA, 0xC0, 0x00, 0x00, 8) ;
 				CardResponseAPDU aResp2 = m_aCard.SendCommand(aCmd2);
 				if (aResp2.SW != 0x9000)
 				{
@@ -574,7 +573,7 @@ namespace FendaTra.CardModule.PIV
 						{
 						return (false) ;
 						}
-					rsaCardAlgoRef = 0x06 ;   
+					rsaCardAlgoRef = PIVC.ALGOID_RSA1024 ;   
 					objOffset = idx ;
 					exponentLength = 3 ;
 					paddingLength = 10 ;
@@ -594,7 +593,7 @@ namespace FendaTra.CardModule.PIV
 						{
 						return (false) ;
 						}
-					rsaCardAlgoRef = 07 ;
+					rsaCardAlgoRef = PIVC.ALGOID_RSA2048 ;
 					objOffset = idx ;
 					exponentLength = 3 ;
 					paddingLength = 10 ;
@@ -670,7 +669,7 @@ namespace FendaTra.CardModule.PIV
 			if (response.Length == 128)
 				dataHeader = new byte[] { 0x7C, 0x81, 0x83, 0x82, 0x81, 0x80 };
 			
-			aCmd= new CardCommandAPDU(0, 0x87, algorithmReference, keyReference, dataHeader) ;
+			aCmd= new CardCommandAPDU(PIVC.CLA, PIVC.INS_GENERAL_AUTHENTICATE, algorithmReference, keyReference, dataHeader) ;
 			aCmd.AppendData(response) ;
 
 			aResp = m_aCard.SendCommand(aCmd) ;
@@ -711,7 +710,7 @@ namespace FendaTra.CardModule.PIV
         /// 
 		public bool PutData (byte[] vbObjectId, byte[] data)
 		{
-			byte cla = 0 ;
+			byte cla = PIVC.CLA ;
 			int lastIdx = 0;
 			int offset = 0;
 			int totalData = 0 ;
@@ -758,12 +757,12 @@ namespace FendaTra.CardModule.PIV
 					if (lastIdx + bufIdx <= 0xFF)
 					{
 						offset = lastIdx ;
-						cla = 0x00 ;
+						cla = PIVC.CLA ;
 					}
 					else
 					{
 						offset = 0xFF -  bufIdx ;
-						cla = 0x10 ;
+						cla = PIVC.CLA_CHAINING ;
 					}
 					first = false ;
 
@@ -771,7 +770,7 @@ namespace FendaTra.CardModule.PIV
 					Array.Copy (bufData, 0 , xdata, 0, bufIdx) ;
 
 					Array.Copy (data, 0 , xdata, bufIdx, offset) ;
-					aCmd = new CardCommandAPDU(cla, 0xDB, 0x3F, 0xFF, xdata);
+					aCmd = new CardCommandAPDU(cla, PIVC.INS_PUT_DATA, 0x3F, 0xFF, xdata);
 
 				 	aResp = m_aCard.SendCommand(aCmd);
 					if (aResp.SW != 0x9000)
@@ -786,19 +785,19 @@ namespace FendaTra.CardModule.PIV
 					if (lastIdx > 0xff)
 					{
 						offset = 0xFF ;
-						cla = 0x10 ;
+						cla = PIVC.CLA_CHAINING ;
 					}
 					else 
 					{
 						offset = lastIdx ;
-						cla = 0x00 ;
+						cla = PIVC.CLA ;
 					}
 					byte[] xdata = new byte[offset];
 
 					// The next piece starts where the previously sent bytes end, at totalData -
 					// lastIdx.
 					Array.Copy (data, totalData-lastIdx, xdata, 0, offset) ;
-					aCmd = new CardCommandAPDU(cla, 0xDB, 0x3F, 0xFF, xdata);
+					aCmd = new CardCommandAPDU(cla, PIVC.INS_PUT_DATA, 0x3F, 0xFF, xdata);
 				 	aResp = m_aCard.SendCommand(aCmd);
 					if (aResp.SW != 0x9000)
 					{
@@ -853,7 +852,7 @@ namespace FendaTra.CardModule.PIV
 				pinData[i] = (byte)  cPin[i] ;
 			}
 
-			CardCommandAPDU card_command = new CardCommandAPDU(0, 0x20, 0, qualifier, pinData) ;   
+			CardCommandAPDU card_command = new CardCommandAPDU(PIVC.CLA, 0x20, 0, qualifier, pinData) ;   
 			CardResponseAPDU card_response  = m_aCard.SendCommand(card_command) ;
 			/*
 				 * PASS               SW1SW2 = 9000  success
@@ -873,7 +872,7 @@ namespace FendaTra.CardModule.PIV
 				default:		// response 0x63cx => number of tries left
 					if ((card_response.SW & 0xFFF0) == 0x63C0)
 					{
-						remainingTries = ((int) card_response.SW2) & 0x0000000f ;
+						remainingTries = card_response.SW2 & 0x0000000f ;
 						m_lastErrorMessage = "Wrong PIN. You have " + remainingTries + " left before the PIN is blocked." ;
 						return (false);
 					}
@@ -897,7 +896,7 @@ namespace FendaTra.CardModule.PIV
 		{
 
 
-			CardCommandAPDU card_command = new CardCommandAPDU(0, 0x20, 0, (byte) keyReference, pin) ;   
+			CardCommandAPDU card_command = new CardCommandAPDU(PIVC.CLA, 0x20, 0, (byte) keyReference, pin) ;   
 			CardResponseAPDU card_response  = m_aCard.SendCommand(card_command) ;
 			/*
 				 * PASS               SW1SW2 = 9000  success
@@ -912,7 +911,7 @@ namespace FendaTra.CardModule.PIV
 			}
 			if ((card_response.SW & 0xFFF0) == 0x63C0)
 			{
-				int remainingCount = ((int) card_response.SW2) & 0x0000000f ;
+				int remainingCount = card_response.SW2 & 0x0000000f ;
 				m_lastErrorMessage = "Wrong PIN. You have " + remainingCount + " left before the PIN is blocked." ;
 				//		0x69 0x83 PIN is blocked
 				//		0x63 0xCz Pin verification fails. n x z Remaining retrycounter, here x 00001111 (hex 0F)
@@ -943,7 +942,7 @@ namespace FendaTra.CardModule.PIV
 			bool bRes = false;
 			byte bGetResponseLen = 0;
 
-			CardCommandAPDU aCmd = new CardCommandAPDU(0x00, 0xA4, 0x04, 0x00, aid);
+			CardCommandAPDU aCmd = new CardCommandAPDU(PIVC.CLA, 0xA4, 0x04, 0x00, aid);
 			CardResponseAPDU aResp = m_aCard.SendCommand(aCmd);
 			if (aResp.SW1 == 0x61 || aResp.SW == 0x9000)
 			{
@@ -956,7 +955,7 @@ namespace FendaTra.CardModule.PIV
 				{
 					// Send 'Get Response' command APDU
 					bGetResponseLen = aResp.SW2;
-					CardCommandAPDU aCmd2 = new CardCommandAPDU(0x00, 0xC0, 0x00, 0x00, bGetResponseLen);
+					CardCommandAPDU aCmd2 = new CardCommandAPDU(PIVC.CLA, 0xC0, 0x00, 0x00, bGetResponseLen);
 					aResp = m_aCard.SendCommand(aCmd2);
 
 					if (aResp.SW1 == 0x61 || aResp.SW == 0x9000)
@@ -992,7 +991,7 @@ namespace FendaTra.CardModule.PIV
 			byte bGetResponseLen = 0;
             byte[] bufData = null;
 
-			CardCommandAPDU aCmd = new CardCommandAPDU(0x00, 0xA4, 0x04, 0x00, PIVC.AID);
+			CardCommandAPDU aCmd = new CardCommandAPDU(PIVC.CLA, 0xA4, 0x04, 0x00, PIVC.AID);
 			CardResponseAPDU aResp = m_aCard.SendCommand(aCmd);
 
 			/* SW1 and SW2
@@ -1014,7 +1013,7 @@ namespace FendaTra.CardModule.PIV
 			{
 				// Send 'Get Response' command APDU
 				bGetResponseLen = aResp.SW2;
-				CardCommandAPDU aCmd2 = new CardCommandAPDU(0x00, 0xC0, 0x00, 0x00, bGetResponseLen);
+				CardCommandAPDU aCmd2 = new CardCommandAPDU(PIVC.CLA, 0xC0, 0x00, 0x00, bGetResponseLen);
 				aResp = m_aCard.SendCommand(aCmd2);
 
 				if (aResp.SW1 == 0x61 || aResp.SW == 0x9000)

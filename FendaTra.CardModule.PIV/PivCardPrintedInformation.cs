@@ -54,14 +54,11 @@ namespace FendaTra.CardModule.PIV
             // Parse by reference.
             length = cardDataOuter.Length;
 
-            int id = 0;
             /** go through the document and pull out items and values */
             while (start < printedInformationData.Length)
             {
                 // The loop runs until start reaches the end of the array, so every byte after the
                 // outer header is read as part of some inner item.
-                int recordstart = start;
-
                 CardDataObject cardData = null;
 
                 // clear the constructed bit (0x20) of the tag for parsing reasons
@@ -137,7 +134,6 @@ namespace FendaTra.CardModule.PIV
                     {
                     }
                 }
-                id++;
             }
             // This keeps a reference to the caller's array, not a copy. It is set only after the
             // whole loop finishes.

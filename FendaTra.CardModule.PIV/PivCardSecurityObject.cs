@@ -33,7 +33,6 @@ namespace FendaTra.CardModule.PIV
             m_vbContainerData = null;
 
             int start = 0; // Parsing the data 
-            int id = 0; // Number of parsed objects
             int length = 0;
 
             if (containerData == null || containerData.Length == 0)
@@ -52,7 +51,6 @@ namespace FendaTra.CardModule.PIV
 
             while (start < containerData.Length)
             {
-                int recordstart = start;
 
                 CardDataObject cardData = null;
 
@@ -100,7 +98,6 @@ namespace FendaTra.CardModule.PIV
                     {
                     }
                 }
-                id++;
             }
             // The caller's array is kept by reference, with every masked tag byte already
             // restored.
