@@ -296,7 +296,7 @@ namespace IxlaVio
         /// <returns>Returns no values as this is just a prod to the runtime to rescan readers.</returns>
         public static void RefreshReadersWithPiv([MarshalAs(UnmanagedType.Bool)] bool onlyReadersWithError)
         {
-            using (plsTrace tr = new plsTrace())
+            using (new plsTrace())
             {
                 plsError.Clear();
 
@@ -379,7 +379,7 @@ namespace IxlaVio
         /// <returns>Returns no values as this is just a prod to the runtime to rescan readers.</returns>
         public static void RefreshUserInfo([MarshalAs(UnmanagedType.LPWStr)] string readerName)
         {
-            using (plsTrace tr = new plsTrace())
+            using (new plsTrace())
             {
                 plsError.Clear();
 
@@ -576,7 +576,7 @@ namespace IxlaVio
 
                     // verify signature
                     if (signerFile.VerifySignatureOffCard(contentFilePath, signature, pubSK) == false)
-                        throw new plsException(PLS_ERROR.SIGNATURE_VERIFICATION, $"Signature verification failed");
+                        throw new plsException(PLS_ERROR.SIGNATURE_VERIFICATION, "Signature verification failed");
 
                     // The GUID is only logged. It is not compared with anything during
                     // verification.
@@ -597,7 +597,7 @@ namespace IxlaVio
                     plsDebug.Error($"VerifySignature(): Unexpected exception: {ex.Message}");
 
                     plsError.Set(PLS_ERROR.SIGNATURE_VERIFICATION, ex.Message);
-                    retVal = 1013;
+                    retVal = (int)PLS_ERROR.SIGNATURE_VERIFICATION;
                 }
 
                 plsDebug.Debug($"VerifySignature() returning '{retVal}'");
@@ -623,7 +623,7 @@ namespace IxlaVio
             if (e == PLS_ERROR.NO_ERROR)
                 return string.Empty;
 
-            return $"Error: {e.ToString()} - {plsError.GetMessage()}";
+            return $"Error: {e} - {plsError.GetMessage()}";
         }
 
 
@@ -700,8 +700,8 @@ namespace IxlaVio
                 plsDebug.Trace("Unregistering PLLogWriterCallback function");
                 // Here pfn is always null, so this clears the callback.
                 _pfnLogWriterCallback = pfn;
-                // Unregistering resets the minimum log level to 2, whatever level was set before.
-                plsDebug.MinLevel = 2;
+                // Unregistering resets the minimum log level to Info, whatever level was set before.
+                plsDebug.MinLevel = (int)PL_LOG_LEVEL.Info;
             }
         }
 
@@ -724,7 +724,7 @@ namespace IxlaVio
         /// <returns>True if the runtime started, otherwise false</returns>
         public static bool InitializeSCard()
         {
-            using (plsTrace tr = new plsTrace())
+            using (new plsTrace())
             {
                 bool retVal = false;
 
@@ -733,7 +733,7 @@ namespace IxlaVio
                     plsDebug.Trace("Starting NorteVelRuntime...");
                     // Reading Instance is what starts the runtime. Failures return false but are
                     // not recorded for getLastError().
-                    var x = NorteVelRuntime.Instance;
+                    _ = NorteVelRuntime.Instance;
                     plsDebug.Debug("NorteVelRuntime started");
                     retVal = true;
                 }
@@ -754,13 +754,13 @@ namespace IxlaVio
         {
             // Enter and exit tracing is suppressed here because this method is called from many
             // places.
-            using (plsTrace tr = new plsTrace(true))
+            using (new plsTrace(true))
             {
                 if (NorteVel._pfnCardStatusChanged != null)
                 {
                     // Queued so the application's callback never runs on a thread holding a reader
                     // lock, and never blocks the operation that triggered it.
-                    ThreadPool.QueueUserWorkItem((WaitCallback)delegate (object s)
+                    ThreadPool.QueueUserWorkItem(delegate (object s)
                     {
                         // Checked again when the work item runs, so a callback unregistered after
                         // queueing is skipped.

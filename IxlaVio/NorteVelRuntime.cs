@@ -26,7 +26,7 @@ namespace IxlaVio
 
         private NorteVelRuntime()
         {
-            using (new plsTrace(plsTrace.TT))
+            using (new plsTrace(plsTrace.LOG_ENTER_EXIT))
             {
                 _mapReaderLocks = new ConcurrentDictionary<string, object>();
                 _mapReaderCancellationTokens = new ConcurrentDictionary<string, CancellationTokenSource>();
@@ -38,7 +38,7 @@ namespace IxlaVio
 
         private void Cleanup()
         {
-            using (new plsTrace(plsTrace.TT))
+            using (new plsTrace(plsTrace.LOG_ENTER_EXIT))
             {
                 // Reader tokens are canceled before the managers are disposed.
                 CancelAllReaderOperations();
@@ -85,12 +85,12 @@ namespace IxlaVio
         /// </summary>
         public static void Reinitialize()
         {
-            using(new plsTrace(plsTrace.TT))
+            using(new plsTrace(plsTrace.LOG_ENTER_EXIT))
             {
                 _instance.Value.Dispose();
                 _instance = new Lazy<NorteVelRuntime>(() => { return new NorteVelRuntime(); });
                 // Reading Value builds the new runtime now rather than on first use.
-                var shouldCreateIt = _instance.Value;
+                _ = _instance.Value;
             }
         }
 
@@ -113,7 +113,7 @@ namespace IxlaVio
         /// </summary>
         public object GetReaderLock(string readerName)
         {
-            using (new plsTrace(plsTrace.TTE))
+            using (new plsTrace(plsTrace.SKIP_ENTER_EXIT))
             {
                 lock (_syncReaderLocks)
                 {
@@ -125,7 +125,7 @@ namespace IxlaVio
 
         public CancellationToken GetReaderCancellationToken(string readerName)
         {
-            using (new plsTrace(plsTrace.TTE))
+            using (new plsTrace(plsTrace.SKIP_ENTER_EXIT))
             {
                 // This lock is shared with both cancel methods, so creating a token cannot
                 // interleave with cancel, dispose and remove.
@@ -139,7 +139,7 @@ namespace IxlaVio
 
         public void CancelReaderOperations(string readerName)
         {
-            using (var ptrace = new plsTrace(plsTrace.TT))
+            using (var ptrace = new plsTrace(plsTrace.LOG_ENTER_EXIT))
             {
                 lock (_syncReaderCancellationTokens)
                 {
@@ -160,7 +160,7 @@ namespace IxlaVio
 
         public void CancelAllReaderOperations()
         {
-            using (var ptrace = new plsTrace(plsTrace.TT))
+            using (var ptrace = new plsTrace(plsTrace.LOG_ENTER_EXIT))
             {
                 lock (_syncReaderCancellationTokens)
                 {

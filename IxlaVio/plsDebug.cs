@@ -37,13 +37,13 @@ namespace IxlaVio
     }
 
     /// <summary>Messages below this PL_LOG_LEVEL are not written.</summary>
-    public static int MinLevel = 2;
+    public static int MinLevel = (int)PL_LOG_LEVEL.Info;
 
     /// <summary>
     /// While NorteVel.TRACING is on, a message at or above MinLevel goes to the log writer
     /// callback and to System.Diagnostics.Trace.
     /// </summary>
-    public static void WriteLine(string msg, PL_LOG_LEVEL level, string memberName, string sourceFilePath, int sourceLineNumber)
+    public static void WriteLine(string msg, PL_LOG_LEVEL level, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0)
     {
       Write(level.ToString().ToLowerInvariant(), level, msg, memberName, sourceFilePath, sourceLineNumber);
     }

@@ -25,7 +25,7 @@ namespace IxlaVio
             // Log the the debug logger if present
             if (description != "")
             {
-                plsDebug.WriteLine("ERROR: " + description, PL_LOG_LEVEL.Debug, "Set", "nortevelError.cs", 86);
+                plsDebug.WriteLine("ERROR: " + description, PL_LOG_LEVEL.Debug);
             }
         }
 

@@ -11,9 +11,9 @@ namespace IxlaVio
     public sealed class plsTrace : IDisposable
     {
         /// <summary>suppressEnterExit value for scopes that log their entry and exit</summary>
-        public const bool TT = false;
+        public const bool LOG_ENTER_EXIT = false;
         /// <summary>suppressEnterExit value for very frequent scopes, which don't</summary>
-        public const bool TTE = true;
+        public const bool SKIP_ENTER_EXIT = true;
 
         string _memberName;
         string _sourceFilePath;

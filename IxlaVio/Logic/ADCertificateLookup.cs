@@ -51,7 +51,7 @@ namespace IxlaVio.Logic
         /// </summary>
         public static List<UserInfo> RetrieveValidUsersForCertInfo(CertInfo certInfo)
         {
-            using (var tl = new plsTrace())
+            using (new plsTrace())
             {
                 if (certInfo == null)
                 {
@@ -162,7 +162,7 @@ namespace IxlaVio.Logic
 
         public static List<UserInfo> RetrieveValidUsersForCertificate(X509Certificate2 cert)
         {
-            using (var tl = new plsTrace())
+            using (new plsTrace())
             {
                 if (cert == null)
                 {

@@ -299,7 +299,7 @@ namespace IxlaVio.Logic
                     // SlotCountMinimum is a read-modify-write on the shared singleton, so it needs
                     // the shared lock. Example: 2 after startup, two readers found gives 4, one
                     // lost gives 3.
-                    lock (Logic.CardTerminalBridge._syncCardTerminalManager)
+                    lock (_syncCardTerminalManager)
                     {
                         count = Subsembly.SmartCard.CardTerminalManager.Singleton.SlotCount;
                         minimum = ++Subsembly.SmartCard.CardTerminalManager.Singleton.SlotCountMinimum;
@@ -348,7 +348,7 @@ namespace IxlaVio.Logic
                     info.Error = IxlaVio.Properties.Resources.IDS_CARD_INITIALIZATION_IN_PROGRESS;
 
                     int count = 0;
-                    lock (Logic.CardTerminalBridge._syncCardTerminalManager)
+                    lock (_syncCardTerminalManager)
                     {
                         _cardInsertionCount++;
                         count = Subsembly.SmartCard.CardTerminalManager.Singleton.SlotCount;
@@ -398,7 +398,7 @@ namespace IxlaVio.Logic
                     // See ProcessCardInserted() for the "opposite part" of this logic.
 
                     int count = 0;
-                    lock (Logic.CardTerminalBridge._syncCardTerminalManager)
+                    lock (_syncCardTerminalManager)
                     {
                         // Mirrors the increment in ProcessCardInserted. Both change only under the
                         // shared lock.
@@ -438,7 +438,7 @@ namespace IxlaVio.Logic
                 {
                     int count = 0;
                     int minimum = 0;
-                    lock (Logic.CardTerminalBridge._syncCardTerminalManager)
+                    lock (_syncCardTerminalManager)
                     {
                         count = Subsembly.SmartCard.CardTerminalManager.Singleton.SlotCount;
                         // Mirrors the increment in ProcessCardTerminalFound, so each found/lost

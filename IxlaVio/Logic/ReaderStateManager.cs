@@ -23,7 +23,7 @@ namespace IxlaVio.Logic
 
         internal ReaderStateManager()
         {
-            using (plsTrace trc = new plsTrace(false, ".ctor", "ReaderStateManager.cs", 29))
+            using (new plsTrace())
                 {
                     // Create reader state map
                     _mapReaderState = new ConcurrentDictionary<String, ReaderInfo>();
@@ -64,7 +64,7 @@ namespace IxlaVio.Logic
         /// </summary>
         public IEnumerable<ReaderInfo> GetReaders(Func<ReaderInfo, Boolean> predicate = null)
         {
-            using (plsTrace trc = new plsTrace(false, "GetReaders", "ReaderStateManager.cs", 64))
+            using (new plsTrace())
                 {
                     // Synchronize access
                     lock (_syncRoot)
@@ -88,7 +88,7 @@ namespace IxlaVio.Logic
         /// </summary>
         public ReaderInfo GetReader(String readerName)
         {
-            using (plsTrace trc = new plsTrace(false, "GetReader", "ReaderStateManager.cs", 78))
+            using (new plsTrace())
                 {
                     // Validate arguments
                     if (String.IsNullOrEmpty(readerName))
@@ -115,7 +115,7 @@ namespace IxlaVio.Logic
         /// </summary>
         public ReaderInfo GetOrAddReader(String readerName)
         {
-            using (plsTrace trc = new plsTrace(false, "GetOrAddReader", "ReaderStateManager.cs", 96))
+            using (new plsTrace())
                 {
                     // Validate arguments
                     if (String.IsNullOrEmpty(readerName))
@@ -139,7 +139,7 @@ namespace IxlaVio.Logic
         /// </summary>
         public void AddOrUpdateReader(ReaderInfo reader)
         {
-            using (plsTrace trc = new plsTrace(false, "AddOrUpdateReader", "ReaderStateManager.cs", 110))
+            using (new plsTrace())
                 {
                     // Validate arguments
                     if (reader == null)
@@ -156,7 +156,7 @@ namespace IxlaVio.Logic
         /// </summary>
         public void RemoveReader(String readerName)
         {
-            using (plsTrace trc = new plsTrace(false, "RemoveReader", "ReaderStateManager.cs", 124))
+            using (new plsTrace())
                 {
                     // Validate arguments
                     if (String.IsNullOrEmpty(readerName))

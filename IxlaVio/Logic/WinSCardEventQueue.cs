@@ -91,7 +91,7 @@ namespace IxlaVio.Logic
 
         public void StartProcessing()
         {
-            using (var tl = new plsTrace())
+            using (new plsTrace())
             {
                 lock (_syncRoot)
                 {
@@ -107,7 +107,7 @@ namespace IxlaVio.Logic
         /// </summary>
         public void Enqueue(Action a)
         {
-            using (var tl = new plsTrace())
+            using (new plsTrace())
             {
                 lock (_syncRoot)
                 {

@@ -96,9 +96,9 @@ namespace IxlaVio.Model
                 {
                     certInfo.Format = cert.GetFormat();
                 }
-                catch (Exception null_e)
+                catch (Exception certBaseEx)
                 {
-                    t.Warning("Unable to retrieve format: " + null_e.Message);
+                    t.Warning("Unable to retrieve format: " + certBaseEx.Message);
                 }
 
                 // Falls back to "X509" when GetFormat() fails or returns nothing.
