@@ -101,12 +101,12 @@ namespace SamsungInstaller
 		    
 		    // Each icon is written out as PNG, whatever format the resource holds. The file is
 		    // opened by managed code, so MONO_IOMAP maps the backslash path under Mono.
-		    Bitmap bSampleBitmap1 = new Bitmap(Resources.IconDisabled);
-			using (FileStream png = File.Create(ipar + "\\IconDisabled.png")) bSampleBitmap1.Save(png, ImageFormat.Png);
-			bSampleBitmap1 = new Bitmap(Resources.IconNormal);
-			using (FileStream png = File.Create(ipar + "\\IconNormal.png")) bSampleBitmap1.Save(png, ImageFormat.Png);
-			bSampleBitmap1 = new Bitmap(Resources.IconPressed);
-			using (FileStream png = File.Create(ipar + "\\IconPressed.png")) bSampleBitmap1.Save(png, ImageFormat.Png);
+		    Bitmap icon = new Bitmap(Resources.IconDisabled);
+			using (FileStream png = File.Create(ipar + "\\IconDisabled.png")) icon.Save(png, ImageFormat.Png);
+			icon = new Bitmap(Resources.IconNormal);
+			using (FileStream png = File.Create(ipar + "\\IconNormal.png")) icon.Save(png, ImageFormat.Png);
+			icon = new Bitmap(Resources.IconPressed);
+			using (FileStream png = File.Create(ipar + "\\IconPressed.png")) icon.Save(png, ImageFormat.Png);
             
 			using (ZipFile zip = new ZipFile())
 		    {

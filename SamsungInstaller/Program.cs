@@ -110,9 +110,9 @@ namespace SamsungInstaller
 				  	System.IO.File.Delete(Application.StartupPath+"\\Rixverex_signed.par");	
 				  }
 				  //create .PAR
-                  CreatePar CreatePar = new CreatePar();
-                  CreatePar.CreatRPar(printer_id,servername);
-                  CreatePar.CreatIPar(printer_id,servername,serverip,secret,single_sign_on,https);
+                  CreatePar createPar = new CreatePar();
+                  createPar.CreatRPar(printer_id,servername);
+                  createPar.CreatIPar(printer_id,servername,serverip,secret,single_sign_on,https);
 
 			     //Run rpar_jar.jar
 			     Console.WriteLine("about to rpar.jar");
@@ -199,8 +199,8 @@ namespace SamsungInstaller
 				  	System.IO.File.Delete(Application.StartupPath+"\\ixverex_signed.par");	
 				  }
 				  //create .PAR
-                  CreateJarPar CreateJarPar = new CreateJarPar();
-                  CreateJarPar.CreateJPar(printer_id,servername);
+                  CreateJarPar createJarPar = new CreateJarPar();
+                  createJarPar.CreateJPar(printer_id,servername);
 
 			     //Run rpar_jar.jar
 			     Console.WriteLine("about to rpar.jar");
