@@ -145,7 +145,6 @@ namespace FendaTra.CardModule.PIV
 		public bool ExternalAuthenticate (byte algoType, byte keyReference, byte[] keyValue)
 		{
 			byte[] data1 = new byte[4] ;
-			int keySize = keyValue.Length ;
 			byte[] challenge1 = new byte[16] ;
 			byte[] data2 = new byte[16+4] ;
 			// Block size is 8 bytes by default and 16 for algoType 0x0C. challenge1 and data2 are
@@ -154,10 +153,8 @@ namespace FendaTra.CardModule.PIV
 			if (algoType == PIVC.ALGOID_AES256_ECB)
 				{
 				blockSize = 16 ;
-				keySize = 32 ;
 				}
 				
-			int authDataLength = 4 + blockSize ;	// 4 bytes for the header 0x7c 0x82 0x81 0x00 for the first data block
 			// Template 7C 02 81 00 asks the card for a fresh challenge (tag 81, empty).
 			data1[0] = (byte)PIV_TAG.AUTHENTICATION_TEMPLATE ;
 			data1[1] = 0x02 ;
@@ -290,20 +287,20 @@ namespace FendaTra.CardModule.PIV
 
 			// Wraps the object id in a tag list, 5C len id, e.g. a 3-byte id gives 5C 03 followed
 			// by the id. The id length must fit one byte.
-			byte[] keyOid = new byte[2 + vbObjectId.Length] ;
+			byte[] tagList = new byte[2 + vbObjectId.Length] ;
 			byte[] bufData = null ;
 			int offset = 0 ;
 
-			keyOid[0] = 0x5C ;
-			keyOid[1] = (byte) vbObjectId.Length ;
-			Array.Copy (vbObjectId, 0, keyOid, 2, vbObjectId.Length);
+			tagList[0] = 0x5C ;
+			tagList[1] = (byte) vbObjectId.Length ;
+			Array.Copy (vbObjectId, 0, tagList, 2, vbObjectId.Length);
 
 			
 			if (m_aCard == null)
 			{
 				throw new ArgumentNullException() ;
 			}
-			CardCommandAPDU aCmd = new CardCommandAPDU( PIVC.CLA, PIVC.INS_GET_DATA, 0x3F, 0xFF, keyOid, 0);
+			CardCommandAPDU aCmd = new CardCommandAPDU( PIVC.CLA, PIVC.INS_GET_DATA, 0x3F, 0xFF, tagList, 0);
 
 			CardResponseAPDU aResp = m_aCard.SendCommand(aCmd);
 
@@ -526,7 +523,6 @@ namespace FendaTra.CardModule.PIV
 				return (false);
 			int idx = 0; 
 			int keySize = 0 ;  // in bits
-			int pubKeyLength = pubKey.Length ;
 			// The first two bytes of the DER public key are read as one 16-bit value. 0x3081 is a
 			// SEQUENCE with a one-byte length, and 0x3082 is one with a two-byte length.
 			int modulusLength = pubKey[0] << 8 | pubKey[1];   // considering that big endian encoding could a bug in .net
@@ -715,7 +711,6 @@ namespace FendaTra.CardModule.PIV
 			int offset = 0;
 			int totalData = 0 ;
 			byte[] bufData = new byte[ 261] ;
-			byte[] tagList = new byte[32] ;
 
 			int bufIdx = 0 ;
 

@@ -133,7 +133,7 @@ namespace IxlaVio.Logic
                 pinData[i] = Convert.ToByte(pin[i]);
             }
 
-            CardResponseAPDU resp = _handle.SendCommand(new CardCommandAPDU(0x00, 0x20, 0x00, 0x80, pinData));
+            CardResponseAPDU resp = _handle.SendCommand(new CardCommandAPDU(PIVC.CLA, 0x20, 0x00, 0x80, pinData));
             if ((resp.SW & 0xFFF0) == 0x63C0)
                 throw new plsException(PLS_ERROR.WRONG_PIN, string.Format(Properties.Resources.IDS_FMT_WRONG_PIN, resp.SW2 & 0xF));
             if (resp.SW == 0x6983)
@@ -193,7 +193,7 @@ namespace IxlaVio.Logic
             byte[] bytes = _piv.GetData(PIV_OBJECTID.CHUID);
             if (bytes == null)
                 throw new plsException(PLS_ERROR.WRONG_CARD_DATA, Properties.Resources.IDS_NO_CHUID);
-            if (bytes.Length == 2 && bytes[0] == 0x53 && bytes[1] == 0x00)
+            if (bytes.Length == 2 && bytes[0] == (byte)PIV_TAG.CONTAINER_DATA && bytes[1] == 0x00)
                 throw new plsException(PLS_ERROR.WRONG_CARD_DATA, Properties.Resources.IDS_EMPTY_CHUID_CONTAINER);
 
             byte[] fascn = new PivCardChuid(bytes).FASCN;
